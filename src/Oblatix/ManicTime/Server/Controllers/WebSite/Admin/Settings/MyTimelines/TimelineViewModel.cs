@@ -1,0 +1,28 @@
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
+
+/// <summary>
+/// Row data for one timeline in the admin list; CanDelete and CanMerge tell the UI which actions to
+/// offer.
+/// </summary>
+public class TimelineViewModel
+{
+    public string? Username { get; set; }
+
+    public string? TimelineKey { get; set; }
+
+    public string? SchemaName { get; set; }
+
+    public string? DisplayName { get; set; }
+
+    public DateTime UpdatedUtcTime { get; set; }
+
+    public int CurrentChangeId { get; set; }
+
+    public string? Version { get; set; }
+
+    public string? DeviceDisplayName { get; set; }
+
+    public bool CanDelete { get; set; }
+
+    public bool CanMerge { get; set; }
+}

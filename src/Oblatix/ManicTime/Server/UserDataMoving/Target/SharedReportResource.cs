@@ -1,0 +1,27 @@
+using Oblatix.ManicTime.Server.SharedReports;
+
+namespace Oblatix.ManicTime.Server.UserDataMoving.Target;
+
+public class SharedReportResource
+{
+    public int Id { get; set; }
+    public string? Hash { get; set; }
+    public string? Name { get; set; }
+    public string[]? TagCombinations { get; set; }
+    public int BillableFilterType { get; set; }
+
+    /// <summary>
+    /// Copies the fields one to one without checks. sharedReport must not be null.
+    /// </summary>
+    public static SharedReportResource Create(SharedReport sharedReport)
+    {
+        return new SharedReportResource
+        {
+            Id = sharedReport.Id,
+            Hash = sharedReport.Hash,
+            Name = sharedReport.Name,
+            TagCombinations = sharedReport.TagCombinations,
+            BillableFilterType = sharedReport.BillableFilterType
+        };
+    }
+}

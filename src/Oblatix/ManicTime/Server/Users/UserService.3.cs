@@ -1,0 +1,93 @@
+using System;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Oblatix.ManicTime.Server.Settings;
+using Oblatix.ManicTime.Server.Teammates;
+using Oblatix.ManicTime.Server.Timelines;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Identity;
+using Oblatix.ManicTime.Shared.LeaveOfAbsences;
+using Oblatix.ManicTime.Shared.LeaveOfAbsences.Configuration;
+using Oblatix.ManicTime.Shared.Profiling;
+using Oblatix.ManicTime.Shared.Projects;
+using Oblatix.ManicTime.Shared.ProductivityAndCategories;
+using Oblatix.ManicTime.Shared.Reports;
+using Oblatix.ManicTime.Shared.Services;
+using Oblatix.ManicTime.Shared.Services.Content.Api;
+using Oblatix.ManicTime.Shared.Settings;
+using Oblatix.ManicTime.Shared.Tags;
+using Oblatix.ManicTime.Shared.Teams;
+using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Users;
+using Oblatix.ManicTime.Shared.WorkingHours.Settings;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.Logging;
+
+namespace Oblatix.ManicTime.Server.Users;
+
+public partial class UserService : IUserService
+{
+    public async Task<bool> CheckAllowedOperationsAsync(ServerUser user, int currentUserId, ServerUserOperation serverUserOperation, CancellationToken cancellationToken = default)
+    {
+        var authenticationType = _globalAppSettings.GetSnapshot().AuthenticationType();
+
+        var isUserCountBelowLicenseLimitAsync = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
+                
+        var usersAllowedOperationsBuilder = new UsersAllowedOperationsBuilder(
+            new UserAllowedOperationsBuilder(authenticationType, currentUserId, isUserCountBelowLicenseLimitAsync));
+
+        return usersAllowedOperationsBuilder.GetAllowedOperations(user).Contains(serverUserOperation);
+    }
+
+    public async Task ChangeUserEmailAsync(int userId, string email, CancellationToken cancellationToken)
+    {
+        using var task = Profiler.Task("UserService.ChangeUserEmailAsync");
+
+        var user = (await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserIds(userId), cancellationToken).ConfigureAwait(false))
+            .SingleOrDefault();
+
+        if(user == null)
+            throw new NotFoundException($"User with id {userId} could not be found.");
+
+        if(user.UserType != "ManicTime")
+            throw new UserNotFoundException();
+
+        user = user.Update(email, user.Name, email);
+
+        if(user.Password != null)
+            user = user.ResetPasswordHard(user.Password, TripleDesCipher.Encrypt(_tokenGenerator.Generate()), TripleDesCipher.Encrypt(_tokenGenerator.Generate()));
+
+        await _userDatabase.SaveAsync(user, CancellationToken.None).ConfigureAwait(false);
+
+        _logger.LogInformation($"User updated: {user.UserId},{user.UserKey},{user.Username}");
+    }
+
+    public async Task<ServerUser> CreateUserAsync(IUserSource manicTimeUser, CancellationToken cancellationToken)
+    {
+        using var task = Profiler.Task("UserService.CreateUserAsync");
+
+        var user = (ManicTimeUser) manicTimeUser;
+
+        if(string.IsNullOrEmpty(user.LockSecret) || string.IsNullOrEmpty(user.Username) || !user.ValidateEmail())
+            throw new ArgumentException("CreateUser arguments are invalid or missing.");
+
+        var lockSecret = TripleDesCipher.Encrypt(user.LockSecret);
+
+        var serverUser = ServerUser.CreateNew(
+            "ManicTime",
+            user.UserKey,
+            user.Username,
+            user.DisplayName,
+            lockSecret: lockSecret);
+
+        var isUserCountBelowLicenseLimitAsync = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
+        if(!isUserCountBelowLicenseLimitAsync)
+        {
+            serverUser = serverUser.Archive();
+        }
+
+        return await _userDatabase.SaveAsync(serverUser, cancellationToken).ConfigureAwait(false);
+    }
+}
