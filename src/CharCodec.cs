@@ -31,7 +31,7 @@ static class CharCodec
     static byte ToByte(char c)
     {
         byte result;
-        if (!hexDictionary.TryGetValue(char.ToUpper(c), out result))
+        if (!hexDictionary.TryGetValue(char.ToLower(c), out result))
             throw new ArgumentException(FormattableString.Invariant($"Invalid hexademical character '{c}' found in License Configuration"), nameof(c));
 
         return result;

@@ -5,15 +5,15 @@ internal static class KeyLoader
 {
     internal static void ApplyPrimaryKey()
     {
-        string key = "<TRIPLE_DES_KEY_PLACEHOLDER>";
+        string key = "igWjWKAZv0yBvgx788bxTklV";
         TripleDesCipher.SetKey(key.Select(c => (byte)c).ToArray());
-        XmlAesCrypto.SetKey(Convert.FromBase64String("<AES_KEY_BASE64_PLACEHOLDER>"));
+        XmlAesCrypto.SetKey(Convert.FromBase64String("Am6zujRA+5kfdMCozbyNjLXKE7mRYFCelvZHZqTA1v4="));
     }
 
     internal static void ApplySecondaryKey()
     {
-        string iv = "<TRIPLE_DES_IV_PLACEHOLDER>";
+        string iv = "AuxGpmSR";
         TripleDesCipher.SetIv(iv.Select(c => (byte)c).ToArray());
-        XmlAesCrypto.SetIv(Convert.FromBase64String("<AES_IV_BASE64_PLACEHOLDER>"));
+        XmlAesCrypto.SetIv(Convert.FromBase64String("YTawvp/XHMowoc9Kq27lrA=="));
     }
 }

@@ -1,0 +1,8 @@
+namespace Oblatix.ManicTime.Shared.Reporting;
+
+public enum ReportGroupType
+{
+    Application,
+    Document,
+    Tag
+}

@@ -1,0 +1,5 @@
+internal enum SignedRecordMode
+{
+    Default,
+    Restricted
+}
