@@ -1,5 +1,16 @@
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
+using Microsoft.AspNetCore.Authorization;
+using Oblatix.ManicTime.Server.Authentication.ManicTime.Ropcg;
+using Oblatix.ManicTime.Server.DataProtection;
+using Oblatix.ManicTime.Server.DbWorkers;
+using Oblatix.ManicTime.Server.Links;
+using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Server.Ui;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Mediator;
+using Oblatix.ManicTime.Shared.Users;
 
 KeyLoader.ApplyPrimaryKey();
 KeyLoader.ApplySecondaryKey();
@@ -9,13 +20,39 @@ var builder = WebApplication.CreateBuilder(args);
 // The server's own services live in one container; the web host runs on a child scope of it.
 var containerBuilder = new ContainerBuilder();
 containerBuilder.RegisterInstance<IConfiguration>(builder.Configuration);
+containerBuilder.RegisterType<DbWorker>().SingleInstance();
+containerBuilder.RegisterType<GlobalAppSettings>().SingleInstance();
+containerBuilder.RegisterType<UserDatabase>().As<IUserDatabase>().SingleInstance();
+containerBuilder.RegisterType<ServerRoleDatabase>().SingleInstance();
+containerBuilder.RegisterType<PasswordHasher>().SingleInstance();
+containerBuilder.RegisterType<TokenGenerator>().SingleInstance();
+containerBuilder.RegisterType<SecureStringXmlRepository>().SingleInstance();
+containerBuilder.RegisterType<RequestTypeCache>().SingleInstance();
 var container = containerBuilder.Build();
+container.Resolve<DbWorker>().ApplySchema();
 
-builder.Host.UseServiceProviderFactory(new AutofacChildLifetimeScopeServiceProviderFactory(container.BeginLifetimeScope()));
-builder.Services.AddControllers().AddNewtonsoftJson();
+builder.Host.UseServiceProviderFactory(new AutofacChildLifetimeScopeServiceProviderFactory(container));
+builder.Services.UseAutofacKeyRepository(container);
+builder.Services.AddHttpContextAccessor();
+builder.Services.AddScoped<IAuthorizationTokenAccessor, HttpAuthorizationTokenAccessor>();
+builder.Services.AddScoped<IUris, Uris>();
+builder.Services.Configure<RopcgOptions>(options => options.TokenPath = "/api/token");
+// Only the authorization policy and UI requests authenticate, so a UI request that needs no user
+// stays anonymous.
+AppContext.SetSwitch("Microsoft.AspNetCore.Authentication.SuppressAutoDefaultScheme", true);
+builder.Services.AddAuthentication(options => options.DefaultChallengeScheme = BearerAuthenticationHandler.SchemeName)
+    .AddScheme<Microsoft.AspNetCore.Authentication.AuthenticationSchemeOptions, BearerAuthenticationHandler>(BearerAuthenticationHandler.SchemeName, null);
+builder.Services.AddAuthorization(options =>
+    options.DefaultPolicy = new AuthorizationPolicyBuilder(BearerAuthenticationHandler.SchemeName).RequireAuthenticatedUser().Build());
+builder.Services.AddControllers(options => options.Filters.Add<AuthorizationExceptionFilter>()).AddNewtonsoftJson();
 
 var app = builder.Build();
 app.UseRouting();
+app.UseMiddleware<RopcgResponseMiddleware>();
+app.UseMiddleware<RopcgMiddleware>();
+app.UseAuthentication();
+app.UseUi();
+app.UseAuthorization();
 app.MapControllers();
 app.Run();
 

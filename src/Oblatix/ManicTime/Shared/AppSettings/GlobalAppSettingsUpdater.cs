@@ -1,0 +1,67 @@
+using Dapper;
+using Newtonsoft.Json;
+using Oblatix.ManicTime.Server.ClientSettings.Dto;
+using Oblatix.ManicTime.Server.DbWorkers;
+
+namespace Oblatix.ManicTime.Shared.AppSettings;
+
+/// <summary>
+/// Changes to one scope's settings, written together by CommitAsync.
+/// </summary>
+public class GlobalAppSettingsUpdater : IDisposable
+{
+    private readonly DbWorker _db;
+    private readonly SettingsScope _scope;
+    private readonly Dictionary<string, string> _values;
+    private readonly HashSet<string> _deleted = new();
+
+    public GlobalAppSettingsUpdater(DbWorker db, SettingsScope scope, Dictionary<string, string> values)
+    {
+        _db = db;
+        _scope = scope;
+        _values = values;
+    }
+
+    public T? Get<T>(string rootKey) => _values.TryGetValue(rootKey, out var value) ? JsonConvert.DeserializeObject<T>(value) : default;
+
+    public void Set<T>(string rootKey, T value)
+    {
+        _values[rootKey] = JsonConvert.SerializeObject(value);
+        _deleted.Remove(rootKey);
+    }
+
+    public void Delete(string rootKey)
+    {
+        if (_values.Remove(rootKey))
+            _deleted.Add(rootKey);
+    }
+
+    public string[] GetAllRootKeys() => _values.Keys.ToArray();
+
+    public void SetDeploymentContent(DeploymentFileDto content) => Set(GlobalAppSettingsKeys.Deployment, content);
+
+    public List<CustomWorkTime> GetWorkTimeCustomWorkTime() => Get<List<CustomWorkTime>>(GlobalAppSettingsKeys.WorkTimeCustomWorkTime) ?? new();
+
+    public void SetWorkTimeCustomWorkTime(List<CustomWorkTime> customWorkTimes) => Set(GlobalAppSettingsKeys.WorkTimeCustomWorkTime, customWorkTimes);
+
+    public async Task CommitAsync(CancellationToken cancellationToken)
+    {
+        await using var connection = await _db.OpenAsync(cancellationToken);
+        await using var transaction = await connection.BeginTransactionAsync(cancellationToken);
+        foreach (var rootKey in _deleted)
+            await connection.ExecuteAsync("DELETE FROM GlobalAppSettings WHERE Scope = @Scope AND RootKey = @rootKey", new { Scope = _scope.Key, rootKey }, transaction);
+        foreach (var (rootKey, value) in _values)
+            await connection.ExecuteAsync("INSERT OR REPLACE INTO GlobalAppSettings (Scope, RootKey, Value) VALUES (@Scope, @rootKey, @value)", new { Scope = _scope.Key, rootKey, value }, transaction);
+        await transaction.CommitAsync(cancellationToken);
+        _deleted.Clear();
+    }
+
+    public void Dispose()
+    {
+    }
+}
+
+/// <summary>
+/// A custom work time; one of a single local user names that user.
+/// </summary>
+public record CustomWorkTime(string Name, bool HasLocalUser, int? LocalUserId);

@@ -1,0 +1,9 @@
+namespace Oblatix.ManicTime.Shared.Helpers;
+
+public static class TypeExtensions
+{
+    public static T? GetCustomAttribute<T>(this Type type, bool inherit) where T : Attribute
+    {
+        return (T?)Attribute.GetCustomAttribute(type, typeof(T), inherit);
+    }
+}
