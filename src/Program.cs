@@ -1,7 +1,9 @@
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Authorization;
+using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.Authentication.ManicTime.Ropcg;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.License;
 using Oblatix.ManicTime.Server.DataProtection;
 using Oblatix.ManicTime.Server.DbWorkers;
 using Oblatix.ManicTime.Server.Links;
@@ -28,6 +30,10 @@ containerBuilder.RegisterType<PasswordHasher>().SingleInstance();
 containerBuilder.RegisterType<TokenGenerator>().SingleInstance();
 containerBuilder.RegisterType<SecureStringXmlRepository>().SingleInstance();
 containerBuilder.RegisterType<RequestTypeCache>().SingleInstance();
+containerBuilder.RegisterType<LicenseServerChecker>().As<ILicenseChecker>().SingleInstance();
+containerBuilder.RegisterType<LicenseStatusProvider>().SingleInstance();
+containerBuilder.RegisterType<LicenseDataProvider>().SingleInstance();
+containerBuilder.RegisterType<LicenseWriter>().SingleInstance();
 var container = containerBuilder.Build();
 container.Resolve<DbWorker>().ApplySchema();
 

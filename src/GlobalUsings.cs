@@ -1,0 +1,2 @@
+global using LicenseDescriptor = TagPair;
+global using LicenseReader = LicenseStatusProvider;
