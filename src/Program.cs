@@ -4,14 +4,20 @@ using Microsoft.AspNetCore.Authorization;
 using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.Authentication.ManicTime.Ropcg;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.License;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
 using Oblatix.ManicTime.Server.DataProtection;
 using Oblatix.ManicTime.Server.DbWorkers;
 using Oblatix.ManicTime.Server.Links;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Server.ServerTagging;
 using Oblatix.ManicTime.Server.Ui;
 using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Mediator;
+using Oblatix.ManicTime.Shared.Tagging;
+using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Timelines.Locking;
 using Oblatix.ManicTime.Shared.Users;
 
 KeyLoader.ApplyPrimaryKey();
@@ -34,6 +40,12 @@ containerBuilder.RegisterType<LicenseServerChecker>().As<ILicenseChecker>().Sing
 containerBuilder.RegisterType<LicenseStatusProvider>().SingleInstance();
 containerBuilder.RegisterType<LicenseDataProvider>().SingleInstance();
 containerBuilder.RegisterType<LicenseWriter>().SingleInstance();
+containerBuilder.RegisterType<TimelineService>().As<ITimelineService>().SingleInstance();
+containerBuilder.RegisterType<ServerTagTimelineService>().SingleInstance();
+containerBuilder.RegisterType<TagImportService>().SingleInstance();
+containerBuilder.RegisterType<TimelineLockService>().SingleInstance();
+containerBuilder.RegisterType<ErrorHelper>().InstancePerLifetimeScope();
+containerBuilder.RegisterModule<MyTimelinesModule>();
 var container = containerBuilder.Build();
 container.Resolve<DbWorker>().ApplySchema();
 
@@ -53,6 +65,7 @@ builder.Services.AddAuthorization(options =>
 builder.Services.AddControllers(options => options.Filters.Add<AuthorizationExceptionFilter>()).AddNewtonsoftJson();
 
 var app = builder.Build();
+ApplicationLog.Logger = app.Services.GetRequiredService<ILoggerFactory>().CreateLogger("Server");
 app.UseRouting();
 app.UseMiddleware<RopcgResponseMiddleware>();
 app.UseMiddleware<RopcgMiddleware>();

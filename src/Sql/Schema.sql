@@ -41,3 +41,18 @@ CREATE TABLE IF NOT EXISTS SecureStringXmlRepository (
     FriendlyName TEXT,
     Xml BLOB NOT NULL
 );
+
+CREATE TABLE IF NOT EXISTS TimelineGroups (
+    TimelineKey TEXT PRIMARY KEY,
+    UserId INTEGER NOT NULL,
+    SchemaName TEXT NOT NULL,
+    DeviceName TEXT
+);
+
+CREATE TABLE IF NOT EXISTS TimelineTags (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    TimelineKey TEXT NOT NULL,
+    StartTime TEXT NOT NULL,
+    EndTime TEXT NOT NULL,
+    Tag TEXT NOT NULL
+);

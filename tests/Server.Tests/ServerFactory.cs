@@ -1,4 +1,6 @@
+using System.Security.Claims;
 using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -38,6 +40,22 @@ public class ServerFactory : WebApplicationFactory<Program>
         if (administrator)
             await Get<ServerRoleDatabase>().AddUserToServerRoleAsync(ServerRoleDatabase.Administrators, user.Id, CancellationToken.None);
         return user;
+    }
+
+    /// <summary>
+    /// A request scope of the server whose signed-in user is <paramref name="user"/>, in the given server roles.
+    /// </summary>
+    public IServiceScope ScopeAs(ServerUser user, params string[] roles)
+    {
+        var scope = Services.CreateScope();
+        var claims = new List<Claim> { new(ClaimTypes.NameIdentifier, user.Id.ToString()) };
+        claims.AddRange(roles.Select(role => new Claim(ClaimTypes.Role, role)));
+        scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext = new DefaultHttpContext
+        {
+            User = new ClaimsPrincipal(new ClaimsIdentity(claims, "Bearer")),
+            RequestServices = scope.ServiceProvider,
+        };
+        return scope;
     }
 
     public HttpClient ClientWithToken(string? token)
