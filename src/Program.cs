@@ -11,11 +11,16 @@ using Oblatix.ManicTime.Server.Links;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
 using Oblatix.ManicTime.Server.ServerTagging;
+using Oblatix.ManicTime.Server.Teams;
+using Oblatix.ManicTime.Server.Users;
+using Oblatix.ManicTime.Server.Users.Filtering;
 using Oblatix.ManicTime.Server.Ui;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Mediator;
+using Oblatix.ManicTime.Shared.Multitenancy;
 using Oblatix.ManicTime.Shared.Tagging;
+using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Timelines.Locking;
 using Oblatix.ManicTime.Shared.Users;
@@ -46,6 +51,14 @@ containerBuilder.RegisterType<TagImportService>().SingleInstance();
 containerBuilder.RegisterType<TimelineLockService>().SingleInstance();
 containerBuilder.RegisterType<ErrorHelper>().InstancePerLifetimeScope();
 containerBuilder.RegisterModule<MyTimelinesModule>();
+containerBuilder.RegisterType<MultitenancySettings>().As<IMultitenancySettings>().SingleInstance();
+containerBuilder.RegisterType<TeamDatabase>().SingleInstance();
+containerBuilder.RegisterType<TeamMembersChecker>().InstancePerLifetimeScope();
+containerBuilder.RegisterType<VisibleUsersChecker>().InstancePerLifetimeScope();
+if (OperatingSystem.IsWindows())
+    containerBuilder.RegisterType<WindowsUserFinder>().As<IWindowsUserFinder>().SingleInstance();
+else
+    containerBuilder.RegisterType<DirectoryUserFinder>().As<IWindowsUserFinder>().SingleInstance();
 var container = containerBuilder.Build();
 container.Resolve<DbWorker>().ApplySchema();
 
@@ -54,6 +67,7 @@ builder.Services.UseAutofacKeyRepository(container);
 builder.Services.AddHttpContextAccessor();
 builder.Services.AddScoped<IAuthorizationTokenAccessor, HttpAuthorizationTokenAccessor>();
 builder.Services.AddScoped<IUris, Uris>();
+builder.Services.AddScoped<IUserAccessor, HttpUserAccessor>();
 builder.Services.Configure<RopcgOptions>(options => options.TokenPath = "/api/token");
 // Only the authorization policy and UI requests authenticate, so a UI request that needs no user
 // stays anonymous.

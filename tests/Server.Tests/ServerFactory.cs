@@ -19,9 +19,13 @@ public class ServerFactory : WebApplicationFactory<Program>
 {
     public string DatabasePath { get; init; } = Path.Combine(Path.GetTempPath(), $"server-tests-{Guid.NewGuid():N}.db");
 
+    public Dictionary<string, string> Settings { get; init; } = new();
+
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
         builder.UseSetting("Database:Path", DatabasePath);
+        foreach (var (key, value) in Settings)
+            builder.UseSetting(key, value);
         builder.ConfigureServices(services => services.AddControllers().AddApplicationPart(typeof(ServerFactory).Assembly));
     }
 

@@ -120,6 +120,28 @@ public class WindowsUserFinder : IWindowsUserFinder
     }
 
     [SupportedOSPlatform("windows")]
+    public Task<WindowsUserName?> FindUserNameAsync(IUserSource source, CancellationToken cancellationToken)
+    {
+        // The account of the source's security identifier gives domain and user name; the
+        // principal found by that identifier gives the other names.
+        return Task.Run(() =>
+        {
+            try
+            {
+                var account = new SecurityIdentifier(source.UserKey).Translate(typeof(NTAccount)).Value.Split('\\');
+                using var principalContext = new PrincipalContext(account[0].Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase) ? ContextType.Machine : ContextType.Domain);
+                var userPrincipal = UserPrincipal.FindByIdentity(principalContext, IdentityType.Sid, source.UserKey);
+                return new WindowsUserName(account[^1], account.Length > 1 ? account[0] : "", userPrincipal?.GivenName, userPrincipal?.Surname, userPrincipal?.Name);
+            }
+            catch (Exception exception)
+            {
+                ApplicationLog.WriteError(exception);
+                return null;
+            }
+        }, cancellationToken);
+    }
+
+    [SupportedOSPlatform("windows")]
     private WindowsUser? FindByIdentityReference(IdentityReference securityId)
     {
         try

@@ -13,5 +13,7 @@ public interface IUserSource
 
     string? Username { get; }
 
+    UserSourceType Type => Enum.Parse<UserSourceType>(UserType);
+
     Task<UserDetails?> GetUserDetailsAsync(TimeSpan timeout, CancellationToken cancellationToken);
 }

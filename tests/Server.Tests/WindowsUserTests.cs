@@ -1,0 +1,74 @@
+using Microsoft.Extensions.DependencyInjection;
+using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Server.Users.Filtering;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Teams;
+using Oblatix.ManicTime.Shared.Users;
+using Oblatix.ManicTime.Shared.Windows;
+
+namespace Server.Tests;
+
+public class WindowsUserTests
+{
+    public static string WriteAccounts()
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"accounts-{Guid.NewGuid():N}.json");
+        File.WriteAllText(path, $$"""
+            [
+              { "securityId": "S-1-5-21-1", "domain": "{{SharedWindowsHelper.GetMachineNetBiosDomain()}}", "userName": "ann", "displayName": "Ann Lee", "firstName": "Ann", "lastName": "Lee", "nickname": "annie" },
+              { "securityId": "S-1-5-21-2", "domain": "OFFICE", "userName": "bob", "displayName": "", "firstName": "", "lastName": "", "nickname": "" },
+              { "securityId": "S-1-5-21-3", "domain": "OFFICE", "userName": "cid", "displayName": "Cid Park" }
+            ]
+            """);
+        return path;
+    }
+
+    [Fact]
+    public async Task Directory_FindsAccountsByNameAndSecurityId()
+    {
+        using var server = new ServerFactory { Settings = { ["WindowsDirectory:Path"] = WriteAccounts() } };
+        var finder = server.Get<IWindowsUserFinder>();
+
+        var ann = finder.Find("ANN")!;
+        Assert.Equal("S-1-5-21-1", ann.UserKey);
+        Assert.Equal("Ann Lee", (await ann.GetUserDetailsAsync(TimeSpan.FromSeconds(1), CancellationToken.None))!.Name);
+        Assert.Equal("OFFICE\\cid", finder.Find("office\\cid")!.Username);
+        Assert.Null(finder.Find("nobody"));
+
+        var bob = finder.FindBySecurityId("S-1-5-21-2")!;
+        Assert.Equal("OFFICE\\bob", bob.Username);
+        Assert.Null(await bob.GetUserDetailsAsync(TimeSpan.FromSeconds(1), CancellationToken.None));
+        Assert.Equal(new WindowsUserName("cid", "OFFICE", null, null, null), await finder.FindUserNameAsync(finder.FindBySecurityId("S-1-5-21-3")!, CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task VisibleUsers_FollowRolesTeamsAndMultitenancy()
+    {
+        using var server = new ServerFactory();
+        var admin = await server.AddUserAsync("Boss", "pass", "t1", administrator: true);
+        var manager = await server.AddUserAsync("Manager", "pass", "t2");
+        var member = await server.AddUserAsync("Member", "pass", "t3");
+        var outsider = await server.AddUserAsync("Outsider", "pass", "t4");
+        await server.Get<TeamDatabase>().SaveAsync(new Team(0, "Team", [new(manager.Id, true), new(member.Id, false)]), CancellationToken.None);
+        int[] everyone = [admin.Id, manager.Id, member.Id, outsider.Id];
+
+        async Task<int[]> VisibleAsync(ServerUser user, int[]? ids, params string[] roles)
+        {
+            using var scope = server.ScopeAs(user, roles);
+            var users = await scope.ServiceProvider.GetRequiredService<VisibleUsersChecker>().GetUsersVisibleToCurrentUserAsync(ids, CancellationToken.None);
+            return users.Select(user => user.Id).Order().ToArray();
+        }
+
+        Assert.Equal(everyone, await VisibleAsync(admin, everyone, ServerRoleDatabase.Administrators));
+        Assert.Equal([manager.Id, member.Id], await VisibleAsync(manager, everyone));
+        Assert.Equal([member.Id], await VisibleAsync(member, everyone));
+        Assert.Empty(await VisibleAsync(admin, [], ServerRoleDatabase.Administrators));
+
+        using (var updater = await server.Get<GlobalAppSettings>().GetUpdaterForGlobalScopeAsync(CancellationToken.None))
+        {
+            updater.Set(GlobalAppSettingsKeys.Multitenancy, true);
+            await updater.CommitAsync(CancellationToken.None);
+        }
+        Assert.Equal([admin.Id], await VisibleAsync(admin, null, ServerRoleDatabase.Administrators));
+    }
+}
