@@ -15,5 +15,22 @@ namespace Oblatix.ManicTime.Server
         {
             return collection == null || collection.Count == 0;
         }
+
+        /// <summary>
+        /// The values joined with ", ".
+        /// </summary>
+        public static string Join(this IEnumerable<string> values)
+        {
+            return string.Join(", ", values);
+        }
+
+        /// <summary>
+        /// Removes each of <paramref name="items"/> from the list.
+        /// </summary>
+        public static void RemoveRange<T>(this List<T> list, IEnumerable<T> items)
+        {
+            foreach (var item in items)
+                list.Remove(item);
+        }
     }
 }

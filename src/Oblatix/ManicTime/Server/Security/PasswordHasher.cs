@@ -1,12 +1,23 @@
+using Oblatix.ManicTime.Server.DbWorkers;
+
 namespace Oblatix.ManicTime.Server.Security;
 
 /// <summary>
-/// Hashes passwords with ASP.NET Core Identity's hasher.
+/// Hashes passwords with ASP.NET Core Identity's hasher; the hash store (table PasswordHasher)
+/// keeps hashes by user.
 /// </summary>
-public class PasswordHasher
+public class PasswordHasher(DbWorker db)
 {
     private readonly Microsoft.AspNetCore.Identity.PasswordHasher<object> _hasher = new();
     private readonly object _user = new();
+
+    /// <summary>
+    /// Drops the stored hashes of users whose ids are not in <paramref name="userIds"/>.
+    /// </summary>
+    public Task RemoveAllDeletedUsersFromHashStoreAsync(IEnumerable<int> userIds, CancellationToken cancellationToken)
+    {
+        return db.NonQueryAsync("DELETE FROM PasswordHasher WHERE UserId NOT IN @userIds", new { userIds }, cancellationToken);
+    }
 
     public string HashPassword(string password) => _hasher.HashPassword(_user, password);
 

@@ -3,25 +3,9 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Server.Authentication.Email;
-using Oblatix.ManicTime.Server.Authentication.Requests;
-using Oblatix.ManicTime.Server.Users.Client;
 using Oblatix.ManicTime.Shared.Users;
-using Oblatix.ManicTime.Server.Authentication.Lockdown;
-using Oblatix.ManicTime.Server.Authentication.Users.Security;
-using Oblatix.ManicTime.Server.Authentication.Users.Security.Types;
-using Oblatix.ManicTime.Server.Authentication.WindowsIntegration;
-using Oblatix.ManicTime.Server.Http.WebSite.Login;
-using Oblatix.ManicTime.Server.Users.AD;
-using Oblatix.ManicTime.Server.Users.Multitenancy;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.App.Globalization;
-using Oblatix.ManicTime.Server.Sql;
-using Oblatix.ManicTime.Server.Sql.Runtime.Interfaces;
-using Oblatix.ManicTime.Server.Sql.UserFiltering;
-using Oblatix.ManicTime.Server.Users.AD.V2;
-using Oblatix.ManicTime.Server.Users.AD.V3;
 
 namespace Oblatix.ManicTime.Server.Users
 {
@@ -49,25 +33,6 @@ namespace Oblatix.ManicTime.Server.Users
             await _userDatabase.SaveAsync(user, cancellationToken).ConfigureAwait(false);
         }
 
-        public async Task<ServerUser?> SetPrimaryTeamAsync(int userId, int? primaryTeamId, CancellationToken cancellationToken)
-        {
-            using var profiler = Profiler.Task($"{nameof(UserService)}.{nameof(SetPrimaryTeamAsync)}");
-            var user = (await _userDatabase
-                .GetAsync(UserDatabaseQuery.All.WithUserId(userId), cancellationToken)
-                .ConfigureAwait(false))
-                .SingleOrDefault();
-
-            if (user == null)
-                return null;
-
-            user = user.SetPrimaryTeamId(primaryTeamId);
-
-            user = await _userDatabase.SaveAsync(user, cancellationToken)
-                .ConfigureAwait(false);
-            
-            return user;
-        }
-        
         public async Task<ServerUser?> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
         {
             using var profiler = Profiler.Task($"{nameof(UserService)}.{nameof(UnlockUserAsync)}");

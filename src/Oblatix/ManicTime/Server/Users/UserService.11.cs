@@ -1,4 +1,3 @@
-using Oblatix.ManicTime.Server.UiHandlers.App.Users.Details;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
 

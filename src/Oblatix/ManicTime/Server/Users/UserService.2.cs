@@ -1,5 +1,4 @@
 using System.Data;
-using System.Reactive.Linq;
 using System.Runtime.Versioning;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
@@ -7,9 +6,7 @@ using Oblatix.ManicTime.Server.Auth;
 using Oblatix.ManicTime.Server.DbWorkers;
 using Oblatix.ManicTime.Server.SignalR;
 using Oblatix.ManicTime.Shared.Users;
-using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;
-using static Oblatix.ManicTime.Server.Auth.AuthStringSymbols;
 using static Oblatix.ManicTime.Server.Users.ServerUserOperation;
 
 namespace Oblatix.ManicTime.Server.Users;
@@ -59,56 +56,6 @@ public partial class UserService : IUserService
                 cancellationToken);
 
             return result;
-        }
-    }
-
-    public async Task<ServerUser> ForgetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
-    {
-        using (logger.BeginScope("Forget Password /Ever/"))
-        {
-            const string sql = """
-                               UPDATE ActiveUsers
-                               SET PasswordMd5Hash = NULL
-                               WHERE Id = @serverUserId
-                               """;
-            // The auth provider must put a ServerUser into Name; anything else, including null,
-            // throws before the database is touched.
-            var serverUserId = (manicTimeUser.Name as ServerUser)?.Id ?? throw new NullReferenceException($"Username was not provided by {nameof(IAuthProvider)} implementation.");
-
-            await db.NonQueryAsync(sql, new
-            {
-                serverUserId
-            }, cancellationToken);
-
-            // The security stamp changes only after the password hash has been cleared.
-            await UpdateSecurityStampAsync(serverUserId, "Password Forgotten.", cancellationToken);
-
-            return (ServerUser)manicTimeUser.Name;
-        }
-    }
-
-    public async Task<ServerUser> ResetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
-    {
-        using (logger.BeginScope("Reset Password"))
-        {
-            const string sql = """
-                               UPDATE ActiveUsers
-                               SET PasswordResetSecret = @resetSecret,
-                                   PasswordResetExpires = @resetExpires
-                               WHERE Id = @serverUserId
-                               """;
-            var serverUserId = (manicTimeUser.Name as ServerUser)?.Id ?? throw new NullReferenceException($"Username was not provided by {nameof(IAuthProvider)} implementation.");
-
-            // The secret and its expiry come from the ManicTimeUser and are written together in
-            // one update. The security stamp is left unchanged here.
-            await db.NonQueryAsync(sql, new
-            {
-                serverUserId,
-                resetSecret = manicTimeUser.GetPasswordResetSecret(),
-                resetExpires = manicTimeUser.ResetExpires
-            }, cancellationToken);
-
-            return (ServerUser)manicTimeUser.Name;
         }
     }
 
@@ -202,58 +149,6 @@ public partial class UserService : IUserService
             // EmailReminder is explicitly false for this notification.
             if (notificationsSettings.Right().FirebaseEnabled)
                 await publisher.PublishAsync(new FcmNotification("ChangeUserEmail") { MainUserId = userId, EmailReminder = false }, cancellationToken: cancellationToken);
-        }
-    }
-
-    public async Task RemoveAllExpiredPasswordResetsAsync(CancellationToken cancellationToken)
-    {
-        using (logger.BeginScope("Removing all expired password resets."))
-        {
-            // The reset secret starts with its expiry time, followed by
-            // PasswordResetExpirationSplitter. This takes the text before the splitter and
-            // compares it with the current UTC time. Rows with a NULL secret give an unknown
-            // comparison and are never selected.
-            const string sqlId = $"""
-                                  SELECT Id
-                                  FROM ActiveUsers
-                                  WHERE SUBSTRING(PasswordResetSecret, 1, CHARINDEX('{PasswordResetExpirationSplitter}', 
-                                                 PasswordResetSecret) - 1) 
-                                        <= GETUTCDATE()
-                                  """;
-
-            const string sql = """
-                               UPDATE ActiveUsers
-                               SET PasswordResetSecret = NULL
-                               WHERE Id = @userId
-                               """;
-
-            // Ids are collected first and then cleared one row at a time. A user whose secret
-            // expires after this select is left for the next run.
-            IEnumerable<int> secretIds = await db.ValueColumnAsync<int>(sqlId, cancellationToken: cancellationToken);
-
-            foreach (int userId in secretIds)
-                await db.NonQueryAsync(sql, new { userId }, cancellationToken);
-        }
-    }
-
-    public async Task SetMailErrorAsync(int userId, string mailError, CancellationToken cancellationToken)
-    {
-        using (logger.BeginScope("Save authentication error."))
-        {
-            const string sql = """
-                               UPDATE ActiveUsers
-                               SET AuthenticationError = @mailError
-                               WHERE Id = @userId
-                               """;
-
-            await db.NonQueryAsync(sql, new
-            {
-                userId,
-                mailError
-            }, cancellationToken);
-
-            // The cache is reloaded so the stored authentication error is visible to cached reads.
-            await cacheService.ReloadUserAsync(userId, cancellationToken);
         }
     }
 

@@ -2,26 +2,13 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Server.Settings;
-using Oblatix.ManicTime.Server.Teammates;
-using Oblatix.ManicTime.Server.Timelines;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Identity;
-using Oblatix.ManicTime.Shared.LeaveOfAbsences;
-using Oblatix.ManicTime.Shared.LeaveOfAbsences.Configuration;
 using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Shared.Projects;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories;
-using Oblatix.ManicTime.Shared.Reports;
-using Oblatix.ManicTime.Shared.Services;
-using Oblatix.ManicTime.Shared.Services.Content.Api;
-using Oblatix.ManicTime.Shared.Settings;
-using Oblatix.ManicTime.Shared.Tags;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users;
-using Oblatix.ManicTime.Shared.WorkingHours.Settings;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Logging;
 
@@ -39,29 +26,6 @@ public partial class UserService : IUserService
             new UserAllowedOperationsBuilder(authenticationType, currentUserId, isUserCountBelowLicenseLimitAsync));
 
         return usersAllowedOperationsBuilder.GetAllowedOperations(user).Contains(serverUserOperation);
-    }
-
-    public async Task ChangeUserEmailAsync(int userId, string email, CancellationToken cancellationToken)
-    {
-        using var task = Profiler.Task("UserService.ChangeUserEmailAsync");
-
-        var user = (await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserIds(userId), cancellationToken).ConfigureAwait(false))
-            .SingleOrDefault();
-
-        if(user == null)
-            throw new NotFoundException($"User with id {userId} could not be found.");
-
-        if(user.UserType != "ManicTime")
-            throw new UserNotFoundException();
-
-        user = user.Update(email, user.Name, email);
-
-        if(user.Password != null)
-            user = user.ResetPasswordHard(user.Password, TripleDesCipher.Encrypt(_tokenGenerator.Generate()), TripleDesCipher.Encrypt(_tokenGenerator.Generate()));
-
-        await _userDatabase.SaveAsync(user, CancellationToken.None).ConfigureAwait(false);
-
-        _logger.LogInformation($"User updated: {user.UserId},{user.UserKey},{user.Username}");
     }
 
     public async Task<ServerUser> CreateUserAsync(IUserSource manicTimeUser, CancellationToken cancellationToken)

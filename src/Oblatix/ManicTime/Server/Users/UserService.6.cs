@@ -1,5 +1,3 @@
-using Oblatix.ManicTime.IO;
-using Oblatix.ManicTime.Shared.Licensing;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
 
@@ -34,7 +32,7 @@ public partial class UserService : IUserService
             using var createUserTask = Profiler.Task("CreateUser");
             var userDetails = await userSource.GetUserDetailsAsync(TimeSpan.FromSeconds(10), cancellationToken);
 
-            user = ServerUser.CreateNew(userSource.UserType, userSource.UserKey, userSource.Username ?? "", userDetails.Name ?? "");
+            user = ServerUser.CreateNew(userSource.UserType, userSource.UserKey, userSource.Username ?? "", userDetails?.Name ?? "");
 
             if (!await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false))
                 user = user.Archive();
@@ -73,14 +71,6 @@ public partial class UserService : IUserService
         }
 
         return users.ToArray();
-    }
-
-    public async Task<bool> IsUserCountBelowLicenseLimitAsync(CancellationToken cancellationToken)
-    {
-        var licenseInfo = _licenseReader.noa();
-        var currentUsers = await _userDatabase.GetAsync(UserDatabaseQuery.All with { IncludeArchived = false }, cancellationToken).ConfigureAwait(false);
-        var maximumNumberOfUsers = licenseInfo?.vyt.vyx ?? 1;
-        return currentUsers.Length < maximumNumberOfUsers;
     }
 
     public async Task<ServerUser?> LockUserAsync(IUserSource user, CancellationToken cancellationToken)

@@ -2,19 +2,12 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Server.Config;
-using Oblatix.ManicTime.Server.DAL;
-using Oblatix.ManicTime.Server.DAL.Queries;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Files;
-using Oblatix.ManicTime.Shared.LeaveOfAbsence;
-using Oblatix.ManicTime.Shared.LeaveOfAbsence.Summaries;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
 using Oblatix.ManicTime.Shared.Teams;
-using Oblatix.ManicTime.Shared.Tools;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Users {

@@ -9,18 +9,8 @@ using Oblatix.ManicTime.Shared.Profiling;
 
 namespace Oblatix.ManicTime.Server.Users;
 
-public partial class UserService(
-    IWindowsUserFinder windowsUserFinder,
-    IEnumerable<IServerUserDatabase> userDatabases,
-    IDynamicSettings<IGlobalSettings> globalAppSettings,
-    IPasswordHasher passwordHasher)
-    : IUserService
+public partial class UserService : IUserService
 {
-    private readonly IWindowsUserFinder _windowsUserFinder = windowsUserFinder;
-    private readonly IServerUserDatabase _userDatabase = userDatabases.First(userDatabase => userDatabase.UserType == null);
-    private readonly IDynamicSettings<IGlobalSettings> _globalAppSettings = globalAppSettings;
-    private readonly IPasswordHasher _passwordHasher = passwordHasher;
-
     public async Task RenameDuplicateUsernames(CancellationToken cancellationToken)
     {
         using var profiler = Profiler.Task($"{nameof(UserService)}.{nameof(RenameDuplicateUsernames)}");
@@ -67,32 +57,6 @@ public partial class UserService(
         var token = TripleDesCipher.Encrypt(manicTimeUser.Token);
         var cookieSecret = TripleDesCipher.Encrypt(manicTimeUser.CookieSecret);
         var result = user.ResetPassword(hashedPassword, token, cookieSecret);
-        return await _userDatabase.SaveAsync(result, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-    }
-
-    public async Task<ServerUser?> ResetPasswordHardAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
-    {
-        using var profiler = Profiler.Task($"{nameof(UserService)}.{nameof(ResetPasswordHardAsync)}");
-
-        if (string.IsNullOrEmpty(manicTimeUser.Password) ||
-            string.IsNullOrEmpty(manicTimeUser.Token) ||
-            string.IsNullOrEmpty(manicTimeUser.CookieSecret))
-        {
-            throw new ArgumentException("ResetPasswordHard arguments are missing.");
-        }
-
-        var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-        var user = users.SingleOrDefault();
-        if (user == null)
-        {
-            return null;
-        }
-
-        var hashedPassword = _passwordHasher.HashPassword(manicTimeUser.Password);
-        var token = TripleDesCipher.Encrypt(manicTimeUser.Token);
-        var cookieSecret = TripleDesCipher.Encrypt(manicTimeUser.CookieSecret);
-
-        var result = user.ResetPasswordHard(hashedPassword, token, cookieSecret);
         return await _userDatabase.SaveAsync(result, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
     }
 

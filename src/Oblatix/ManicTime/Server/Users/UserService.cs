@@ -4,6 +4,8 @@ using System.Linq;
 using System.Runtime.Versioning;
 using System.Threading;
 using System.Threading.Tasks;
+using Oblatix.ManicTime.Server.Auth;
+using Oblatix.ManicTime.Server.DbWorkers;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Server.Notifications;
@@ -11,6 +13,7 @@ using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
 using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Server.SignalR;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.AsyncHelpers;
@@ -90,6 +93,21 @@ public partial class UserService : IUserService
         _annualLeaveDatabase = annualLeaveDatabase;
         _assignmentUpdaterFactory = assignmentUpdaterFactory;
         _licenseReader = serviceProvider.GetRequiredService<LicenseStatusProvider>();
+        db = serviceProvider.GetRequiredService<DbWorker>();
+        cacheService = serviceProvider.GetRequiredService<UserCacheService>();
+        userLogService = serviceProvider.GetRequiredService<UserLogService>();
+        publisher = serviceProvider.GetRequiredService<NotificationPublisher>();
+        notificationsSettings = serviceProvider.GetRequiredService<NotificationsSettings>();
+        authenticatedUserProvider = serviceProvider.GetRequiredService<AuthenticatedUserProvider>();
+        isCurrentUser = authenticatedUserProvider.GetIdOrDefault;
+        adInfoService = serviceProvider.GetRequiredService<AdInfoService>();
+        projectsService = serviceProvider.GetRequiredService<ProjectsService>();
+        tagsService = serviceProvider.GetRequiredService<TagsService>();
+        restrictions = serviceProvider.GetRequiredService<UserRestrictions>();
+        teamIndexingService = serviceProvider.GetRequiredService<TeamIndexingService>();
+        serverLicenses = serviceProvider.GetRequiredService<ServerLicenses>();
+        authorizationService = serviceProvider.GetRequiredService<AuthorizationService>();
+        allowedOperationsProvider = serviceProvider.GetRequiredService<AllowedOperationsProvider>();
     }
 
     public async Task DeleteAsync(int userId, CancellationToken cancellationToken)
@@ -97,9 +115,6 @@ public partial class UserService : IUserService
         // Deleting an id that does not exist does nothing.
         if (await _userDatabase.GetOrNullAsync(userId, cancellationToken) is not { } user)
             return;
-
-        // Unlocks the account before its data is removed.
-        await ((IUserService)this).UnlockUserAsync(user, cancellationToken);
 
         List<string> authenticationSources;
         List<string> screenshotFolders;
@@ -269,90 +284,5 @@ public partial class UserService : IUserService
                 await userContextScope.UserDatabase.EditAsync(user.User with { WindowsName = newWindowsName, FirstName = firstName ?? user.User.FirstName, LastName = lastName ?? user.User.LastName }, UserEditCommand.IncrementVersion, cancellationToken);
             }
         }
-    }
-
-    public async Task<ServerUser[]> GetOrCreateUsersAsync(IEnumerable<IUserSource> userSources, CancellationToken cancellationToken)
-    {
-        var users = new List<ServerUser>();
-
-        foreach (var userSource in userSources)
-        {
-            // Each source gets its own locked get-or-create, so results keep the input order. A
-            // MaxUsersReached exception stops the loop partway, and users created up to then
-            // remain.
-            var result = await ((IUserService)this).GetOrCreateUserAsync(userSource, cancellationToken);
-            users.Add(result.User);
-        }
-
-        return [.. users];
-    }
-
-    public async Task<GetOrCreateUserResult> GetOrCreateUserAsync(IUserSource userSource, CancellationToken cancellationToken)
-    {
-        // The lock is keyed on the source's string form, so concurrent calls for the same source
-        // are serialised. This stops the check-then-create below from inserting the same user
-        // twice.
-        using var scopedLock = await _getOrCreateUserLock.LockAsync(userSource.ToString()!, cancellationToken);
-
-        var user = await ((IUserService)this).GetAsync(userSource, cancellationToken);
-
-        bool userWasCreated = false;
-
-        if (user == null)
-        {
-            user = await ((IUserService)this).CreateUserAsync(userSource, cancellationToken);
-            userWasCreated = true;
-        }
-
-        return new(user, userWasCreated);
-    }
-
-    public async Task<ServerUser?> GetAsync(IUserSource userSource, CancellationToken cancellationToken)
-    {
-        return await _userDatabase.GetOrNullAsync(userSource, cancellationToken);
-    }
-
-    public async Task<ServerUser> CreateUserAsync(IUserSource manicTimeUser, CancellationToken cancellationToken)
-    {
-        var limits = await _licenseReader.GetLimitsAsync(cancellationToken);
-        // A missing MaxUsers means no limit. With MaxUsers = 10 and 10 existing users, creation
-        // throws MaxUsersReached.
-        if (!limits.MaxUsers.HasValue || await CountUsersAsync(cancellationToken) < limits.MaxUsers.Value)
-        {
-            string? firstName = null;
-            string? lastName = null;
-            string? email = null;
-            string? windowsName = null;
-
-            if (manicTimeUser.Type == UserSourceType.Windows)
-            {
-                // For Windows sources the source's string form is stored as the Windows name. All
-                // other names start null.
-                windowsName = manicTimeUser.ToString();
-            }
-
-            return await _userDatabase.CreateUserAsync(firstName, lastName, email, windowsName, manicTimeUser, cancellationToken);
-        }
-        else
-        {
-            throw new ManicTimeException(ManicTimeExceptionReason.MaxUsersReached);
-        }
-    }
-
-    public async Task<ServerUser> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
-    {
-        var scopedUser = await _userDatabase.GetScopedUserAsync(user, cancellationToken);
-        // This scope is created but never disposed or used. GetScopedUserAsync is assumed to
-        // return non-null here.
-        await _userContextScopeFactory.CreateForApplicationSystemAsync(scopedUser!.ContextUserId, cancellationToken);
-        return await _userDatabase.UnlockUserAsync(user, false, cancellationToken);
-    }
-
-    public async Task<ServerUser> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
-    {
-        var scopedUser = await _userDatabase.GetScopedUserAsync(user, cancellationToken);
-        await _userContextScopeFactory.CreateForApplicationSystemAsync(scopedUser!.ContextUserId, cancellationToken);
-        // Locking uses the same database call as unlocking, with the flag set to true.
-        return await _userDatabase.UnlockUserAsync(user, true, cancellationToken);
     }
 }

@@ -41,6 +41,14 @@ public class WindowsUser : IUserSource
         return new WindowsUser(windowsIdentity.User.ToString(), windowsIdentity.Name, getDisplayNameBySidAsync);
     }
 
+    /// <summary>
+    /// True when <paramref name="fullName"/> is the account's full name (DOMAIN\name), as the
+    /// directory spells it.
+    /// </summary>
+    public static bool operator ==(string? fullName, WindowsUser? windowsUser) => windowsUser is not null && string.Equals(fullName, windowsUser.Username, StringComparison.Ordinal);
+
+    public static bool operator !=(string? fullName, WindowsUser? windowsUser) => !(fullName == windowsUser);
+
     public async Task<UserDetails?> GetUserDetailsAsync(TimeSpan timeout, CancellationToken cancellationToken)
     {
         // Without a lookup function, no details are produced, not even an empty object.

@@ -38,4 +38,5 @@ public static class GlobalAppSettingsKeys
     public const string Deployment = "Deployment";
     public const string ClientSettings = "ClientSettings";
     public const string WorkTimeCustomWorkTime = "WorkTimeCustomWorkTime";
+    public const string FirebaseEnabled = "FirebaseEnabled";
 }

@@ -3,7 +3,10 @@ using Oblatix.ManicTime.Server.DbWorkers;
 
 namespace Oblatix.ManicTime.Shared.Teams;
 
-public record Team(int Id, string Name, TeamMember[] Members);
+public record Team(int Id, string Name, TeamMember[] Members)
+{
+    public Team RemoveMember(int userId) => this with { Members = Members.Where(member => member.UserId != userId).ToArray() };
+}
 
 public record TeamMember(int UserId, bool IsManager);
 
@@ -25,6 +28,14 @@ public class TeamDatabase
             .ToLookup(member => (int)member.TeamId, member => new TeamMember((int)member.UserId, member.IsManager));
         return (await _db.ValueColumnAsync<(long Id, string Name)>("SELECT Id, Name FROM TeamDatabase ORDER BY Id", null, cancellationToken))
             .Select(team => new Team((int)team.Id, team.Name, members[(int)team.Id].ToArray())).ToArray();
+    }
+
+    /// <summary>
+    /// Drops the memberships of users whose ids are not in <paramref name="userIds"/>.
+    /// </summary>
+    public Task RemoveAllDeletedUsersAsync(IEnumerable<int> userIds, CancellationToken cancellationToken)
+    {
+        return _db.NonQueryAsync("DELETE FROM TeamMembers WHERE UserId NOT IN @userIds", new { userIds }, cancellationToken);
     }
 
     /// <summary>

@@ -12,4 +12,15 @@ public interface IUserDatabase
     Task<ServerUser[]> GetUsersAsync(CancellationToken cancellationToken, params int[] userIds);
 
     Task<ServerUser[]> GetAllUsersAsync(CancellationToken cancellationToken);
+
+    Task<ServerUser[]> GetAllAsync(CancellationToken cancellationToken);
+
+    Task<ServerUser?> GetOrNullAsync(int userId, CancellationToken cancellationToken);
+
+    /// <summary>
+    /// The ids of every stored user, those marked as deleted too.
+    /// </summary>
+    Task<int[]> GetAllIdsAsync(CancellationToken cancellationToken);
+
+    Task DeleteAsync(int userId, CancellationToken cancellationToken);
 }

@@ -1,3 +1,4 @@
+using System.Net.Mail;
 using Oblatix.ManicTime.Shared.System;
 
 namespace Oblatix.ManicTime.Shared.Users;
@@ -36,6 +37,23 @@ public class ManicTimeUser : IUserSource
     public string? LockSecret { get; }
 
     public string? PasswordResetSecret { get; }
+
+    public DateTime? PasswordResetDate { get; init; }
+
+    /// <summary>
+    /// The stored user this one stands for, as an IAuthProvider puts it here.
+    /// </summary>
+    public object? Name { get; init; }
+
+    /// <summary>
+    /// The value a hard password reset stores as the reset secret; it must be greater than 1.
+    /// </summary>
+    public int ResetExpires { get; init; }
+
+    /// <summary>
+    /// True when the user name is an e-mail address.
+    /// </summary>
+    public bool ValidateEmail() => MailAddress.TryCreate(Username, out var address) && address.Address == Username;
 
     public Task<UserDetails?> GetUserDetailsAsync(TimeSpan timeout, CancellationToken cancellationToken)
     {

@@ -1,5 +1,6 @@
 using System.Data;
 using System.Globalization;
+using Oblatix.ManicTime.Server.Users;
 
 namespace Oblatix.ManicTime.Shared.Users;
 
@@ -14,10 +15,16 @@ public record ServerUser
     public string UserType { get; init; } = "";
     public string UserKey { get; init; } = "";
     public string? Username { get; init; }
+
+    /// <summary>
+    /// The full account name, as a Windows account's DOMAIN\name.
+    /// </summary>
+    public string? FullName => Username;
     public string? DisplayName { get; init; }
     public string? Name => DisplayName;
     public string? FirstName { get; init; }
     public string? LastName { get; init; }
+    public string? Nickname { get; init; }
     public string? WindowsName { get; init; }
     public string? Email { get; init; }
     public string? Password { get; init; }
@@ -33,6 +40,33 @@ public record ServerUser
     public bool Deleted { get; init; }
     public string? SecurityStamp { get; init; }
     public int Version { get; init; }
+
+    /// <summary>
+    /// Where the user comes from: a Windows account (keyed by its security id) or a user of this server.
+    /// </summary>
+    public IUserSource Source => UserType == nameof(UserSourceType.Windows) ? new WindowsUser(UserKey, Username ?? "") : new ManicTimeUser(Username ?? UserKey);
+
+    public string? GetName() => DisplayName ?? Username;
+
+    public ServerUser Update(string username, string? displayName, string userKey) => this with { Username = username, DisplayName = displayName, UserKey = userKey };
+
+    public ServerUser Lock(string lockSecret) => this with { LockSecret = lockSecret };
+
+    public ServerUser Unlock(string password, string token, string cookieSecret) => this with { LockSecret = null, Password = password, Token = token, CookieSecret = cookieSecret };
+
+    public ServerUser ForgetPassword(string passwordResetSecret, DateTime passwordResetDate) => this with { PasswordResetSecret = passwordResetSecret, PasswordResetDate = passwordResetDate };
+
+    public ServerUser ResetPassword(string password, string token, string cookieSecret) => RemoveResetPassword() with { Password = password, Token = token, CookieSecret = cookieSecret };
+
+    public ServerUser RemoveResetPassword() => this with { PasswordResetSecret = null, PasswordResetDate = null };
+
+    public ServerUser Archive() => this with { Archived = true };
+
+    public ServerUser Deactivate() => this with { Active = false };
+
+    public ServerUser Delete() => this with { Deleted = true };
+
+    public ServerUser SetMailError(string? mailError) => this with { AuthenticationError = mailError };
 
     public static ServerUser CreateNew(string userType, string userKey, string username, string? displayName, string? lockSecret = null)
     {
@@ -52,6 +86,7 @@ public record ServerUser
             DisplayName = Text("DisplayName"),
             FirstName = Text("FirstName"),
             LastName = Text("LastName"),
+            Nickname = Text("Nickname"),
             WindowsName = Text("WindowsName"),
             Email = Text("Email"),
             Password = Text("PasswordMd5Hash"),

@@ -7,7 +7,7 @@ namespace Oblatix.ManicTime.Shared.Users;
 /// </summary>
 public class UserDatabase : IUserDatabase
 {
-    private const string Columns = "UserType, UserKey, Username, DisplayName, FirstName, LastName, WindowsName, Email, PasswordMd5Hash, Token, CookieSecret, " +
+    private const string Columns = "UserType, UserKey, Username, DisplayName, FirstName, LastName, Nickname, WindowsName, Email, PasswordMd5Hash, Token, CookieSecret, " +
                                    "LockSecret, PasswordResetSecret, PasswordResetDate, AuthenticationError, PrimaryTeamId, Active, Archived, Deleted, SecurityStamp, Version";
 
     private readonly DbWorker _db;
@@ -35,7 +35,7 @@ public class UserDatabase : IUserDatabase
     {
         var values = new
         {
-            user.Id, user.UserType, user.UserKey, user.Username, user.DisplayName, user.FirstName, user.LastName, user.WindowsName, user.Email,
+            user.Id, user.UserType, user.UserKey, user.Username, user.DisplayName, user.FirstName, user.LastName, user.Nickname, user.WindowsName, user.Email,
             PasswordMd5Hash = user.Password, user.Token, user.CookieSecret, user.LockSecret, user.PasswordResetSecret, user.PasswordResetDate,
             user.AuthenticationError, user.PrimaryTeamId, user.Active, user.Archived, user.Deleted, user.SecurityStamp, user.Version
         };
@@ -61,5 +61,22 @@ public class UserDatabase : IUserDatabase
     public Task<ServerUser[]> GetAllUsersAsync(CancellationToken cancellationToken)
     {
         return GetAsync(UserDatabaseQuery.All, cancellationToken);
+    }
+
+    public Task<ServerUser[]> GetAllAsync(CancellationToken cancellationToken) => GetAllUsersAsync(cancellationToken);
+
+    public async Task<ServerUser?> GetOrNullAsync(int userId, CancellationToken cancellationToken)
+    {
+        return (await GetUsersAsync(cancellationToken, userId)).SingleOrDefault();
+    }
+
+    public async Task<int[]> GetAllIdsAsync(CancellationToken cancellationToken)
+    {
+        return (await _db.ValueColumnAsync<int>("SELECT Id FROM ActiveUsers", null, cancellationToken)).ToArray();
+    }
+
+    public Task DeleteAsync(int userId, CancellationToken cancellationToken)
+    {
+        return _db.NonQueryAsync("DELETE FROM ActiveUsers WHERE Id = @userId", new { userId }, cancellationToken);
     }
 }

@@ -21,6 +21,19 @@ public class ServerRoleDatabase
         return (await _db.ValueColumnAsync<string>("SELECT RoleName FROM ServerRoleDatabase WHERE UserId = @userId", new { userId }, cancellationToken)).ToArray();
     }
 
+    public Task RemoveUserFromAllServerRolesAsync(int userId, CancellationToken cancellationToken)
+    {
+        return _db.NonQueryAsync("DELETE FROM ServerRoleDatabase WHERE UserId = @userId", new { userId }, cancellationToken);
+    }
+
+    /// <summary>
+    /// Drops the memberships of users whose ids are not in <paramref name="userIds"/>.
+    /// </summary>
+    public Task RemoveAllDeletedUsersFromHashAsync(IEnumerable<int> userIds, CancellationToken cancellationToken)
+    {
+        return _db.NonQueryAsync("DELETE FROM ServerRoleDatabase WHERE UserId NOT IN @userIds", new { userIds }, cancellationToken);
+    }
+
     public Task AddUserToServerRoleAsync(string roleName, int userId, CancellationToken cancellationToken)
     {
         return _db.NonQueryAsync("INSERT OR IGNORE INTO ServerRoleDatabase (RoleName, UserId) VALUES (@roleName, @userId)", new { roleName, userId }, cancellationToken);

@@ -1,0 +1,11 @@
+using Oblatix.ManicTime.Shared.Users;
+
+namespace Oblatix.ManicTime.Server.Auth;
+
+/// <summary>
+/// Signs users of this server in; the ManicTimeUser it answers carries the stored user in Name.
+/// </summary>
+public interface IAuthProvider
+{
+    Task<ManicTimeUser?> AuthenticateAsync(string username, string password, CancellationToken cancellationToken);
+}

@@ -1,0 +1,5 @@
+using Oblatix.ManicTime.Shared.Users;
+
+namespace Oblatix.ManicTime.Server.Users;
+
+public record GetOrCreateUserResult(ServerUser ServerUser, bool UserExisted);
