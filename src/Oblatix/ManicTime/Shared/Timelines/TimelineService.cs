@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using Oblatix.ManicTime.Server.DbWorkers;
 using Oblatix.ManicTime.Shared.Logging;
 
@@ -9,23 +10,23 @@ namespace Oblatix.ManicTime.Shared.Timelines;
 public class TimelineService : ITimelineService
 {
     private readonly DbWorker _db;
-    private Dictionary<string, Timeline>? _timelines;
+    private ConcurrentDictionary<string, Timeline>? _timelines;
 
     public TimelineService(DbWorker db)
     {
         _db = db;
     }
 
-    private async Task<Dictionary<string, Timeline>> GetAllAsync(CancellationToken cancellationToken)
+    private async Task<ConcurrentDictionary<string, Timeline>> GetAllAsync(CancellationToken cancellationToken)
     {
         return _timelines ??= await ReadAsync(cancellationToken);
     }
 
-    private async Task<Dictionary<string, Timeline>> ReadAsync(CancellationToken cancellationToken)
+    private async Task<ConcurrentDictionary<string, Timeline>> ReadAsync(CancellationToken cancellationToken)
     {
         var timelines = await _db.ObjectColumnAsync("SELECT TimelineKey, UserId, SchemaName, DeviceName FROM TimelineGroups", record =>
             new Timeline((string)record["TimelineKey"], Convert.ToInt32(record["UserId"]), new TimelineSchema(new TimelineType((string)record["SchemaName"])), record["DeviceName"] as string), cancellationToken);
-        return timelines.ToDictionary(timeline => timeline.TimelineKey);
+        return new(timelines.ToDictionary(timeline => timeline.TimelineKey));
     }
 
     public async Task<Timeline?> GetTimelineAsync(string timelineKey, CancellationToken cancellationToken)
@@ -41,7 +42,7 @@ public class TimelineService : ITimelineService
     public async Task DeleteTimelineAsync(string timelineKey, string reason, int? deletedByUserId, CancellationToken cancellationToken)
     {
         await _db.NonQueryAsync("DELETE FROM TimelineTags WHERE TimelineKey = @timelineKey; DELETE FROM TimelineGroups WHERE TimelineKey = @timelineKey", new { timelineKey }, cancellationToken);
-        (await GetAllAsync(cancellationToken)).Remove(timelineKey);
+        (await GetAllAsync(cancellationToken)).TryRemove(timelineKey, out _);
         ApplicationLog.WriteInfo($"Timeline {timelineKey} deleted by {deletedByUserId?.ToString() ?? "the server"}: {reason}");
     }
 
