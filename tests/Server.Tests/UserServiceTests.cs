@@ -175,6 +175,15 @@ public class UserServiceTests
         Assert.Equal(1, await CountAsync(server, "SELECT COUNT(*) FROM UserLogService WHERE UserId = @Id AND Message LIKE '%has deleted all of data.'", hal));
 
         var ida = await AddUserWithRowsAsync(server, "ida@example.com");
+        await server.Get<Oblatix.ManicTime.Shared.Timelines.ITimelineService>().RefreshAllAsync(CancellationToken.None);
+        await users.DeleteUserTimelines(ida.Id, CancellationToken.None);
+        Assert.Equal(0, await CountAsync(server, "SELECT COUNT(*) FROM TimelineGroups WHERE UserId = @Id", ida));
+
+        await SetGlobalAsync(server, GlobalAppSettingsKeys.WorkTimeCustomWorkTime, new[] { new CustomWorkTime("own", true, ida.Id), new CustomWorkTime("shared", false, null) });
+        await users.DeleteLocalServerUsersSingleUserWorkTime(ida.Id, CancellationToken.None);
+        using (var updater = await server.Get<GlobalAppSettings>().GetUpdaterForGlobalScopeAsync(CancellationToken.None))
+            Assert.Equal(new[] { "shared" }, updater.GetWorkTimeCustomWorkTime().Select(workTime => workTime.Name));
+
         await server.Get<IUserDatabase>().SaveAsync(ida.Delete(), CancellationToken.None);
         await users.RemoveAllDeletedUserReferences(CancellationToken.None);
         Assert.Equal(0, await CountAsync(server, "SELECT COUNT(*) FROM ProjectsService WHERE UserId = @Id", ida));
