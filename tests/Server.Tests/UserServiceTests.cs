@@ -172,7 +172,7 @@ public class UserServiceTests
         Assert.True((await StoredAsync(server, hal.Id)).Deleted);
         Assert.Equal(new[] { "ServerRoleDatabase", "PasswordHasher", "Assignments" }, await TablesHoldingAsync(server, hal, ReferenceTables.Concat(["TimelineGroups", "CustomWorkTimeSettings"])));
         Assert.Equal(0, await CountAsync(server, "SELECT COUNT(*) FROM GlobalAppSettings WHERE Scope = 'User:' || @Id", hal));
-        Assert.Equal(1, await CountAsync(server, "SELECT COUNT(*) FROM UserLogService WHERE UserId = @Id AND Message LIKE '%has deleted all of data.'", hal));
+        Assert.Equal(1, await CountAsync(server, "SELECT COUNT(*) FROM UserLogService WHERE UserId = @Id AND Message = 'ManicTime/hal@example.com (' || @Id || ') has deleted all of data.'", hal));
 
         var ida = await AddUserWithRowsAsync(server, "ida@example.com");
         await server.Get<Oblatix.ManicTime.Shared.Timelines.ITimelineService>().RefreshAllAsync(CancellationToken.None);

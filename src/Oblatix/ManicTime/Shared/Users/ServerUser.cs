@@ -48,6 +48,11 @@ public record ServerUser
 
     public string? GetName() => DisplayName ?? Username;
 
+    /// <summary>
+    /// The user as logs name it: type, user name and id (never its secrets).
+    /// </summary>
+    public override string ToString() => $"{UserType}/{Username} ({Id})";
+
     public ServerUser Update(string username, string? displayName, string userKey) => this with { Username = username, DisplayName = displayName, UserKey = userKey };
 
     public ServerUser Lock(string lockSecret) => this with { LockSecret = lockSecret };
