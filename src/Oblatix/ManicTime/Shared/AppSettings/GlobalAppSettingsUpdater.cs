@@ -6,7 +6,7 @@ using Oblatix.ManicTime.Server.DbWorkers;
 namespace Oblatix.ManicTime.Shared.AppSettings;
 
 /// <summary>
-/// Changes to one scope's settings, written together by CommitAsync.
+/// Changes to one scope's settings; CommitAsync writes the keys set or deleted, together.
 /// </summary>
 public class GlobalAppSettingsUpdater : IDisposable
 {
@@ -14,6 +14,7 @@ public class GlobalAppSettingsUpdater : IDisposable
     private readonly SettingsScope _scope;
     private readonly Dictionary<string, string> _values;
     private readonly HashSet<string> _deleted = new();
+    private readonly HashSet<string> _changed = new();
 
     public GlobalAppSettingsUpdater(DbWorker db, SettingsScope scope, Dictionary<string, string> values)
     {
@@ -27,6 +28,7 @@ public class GlobalAppSettingsUpdater : IDisposable
     public void Set<T>(string rootKey, T value)
     {
         _values[rootKey] = JsonConvert.SerializeObject(value);
+        _changed.Add(rootKey);
         _deleted.Remove(rootKey);
     }
 
@@ -34,6 +36,7 @@ public class GlobalAppSettingsUpdater : IDisposable
     {
         if (_values.Remove(rootKey))
             _deleted.Add(rootKey);
+        _changed.Remove(rootKey);
     }
 
     public string[] GetAllRootKeys() => _values.Keys.ToArray();
@@ -50,10 +53,11 @@ public class GlobalAppSettingsUpdater : IDisposable
         await using var transaction = await connection.BeginTransactionAsync(cancellationToken);
         foreach (var rootKey in _deleted)
             await connection.ExecuteAsync("DELETE FROM GlobalAppSettings WHERE Scope = @Scope AND RootKey = @rootKey", new { Scope = _scope.Key, rootKey }, transaction);
-        foreach (var (rootKey, value) in _values)
-            await connection.ExecuteAsync("INSERT OR REPLACE INTO GlobalAppSettings (Scope, RootKey, Value) VALUES (@Scope, @rootKey, @value)", new { Scope = _scope.Key, rootKey, value }, transaction);
+        foreach (var rootKey in _changed)
+            await connection.ExecuteAsync("INSERT OR REPLACE INTO GlobalAppSettings (Scope, RootKey, Value) VALUES (@Scope, @rootKey, @value)", new { Scope = _scope.Key, rootKey, value = _values[rootKey] }, transaction);
         await transaction.CommitAsync(cancellationToken);
         _deleted.Clear();
+        _changed.Clear();
     }
 
     public void Dispose()
