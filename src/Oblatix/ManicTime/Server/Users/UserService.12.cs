@@ -34,7 +34,7 @@ public partial class UserService : IUserService
         return await _userDatabase.SaveAsync(user, cancellationToken);
     }
 
-    private static string GetUserDescription(ServerUser user) => $"{user.GetName()} ({user.Id})";
+    private static string GetUserDescription(ServerUser user) => user.ToString();
 
     /// <summary>
     /// Gives the user a new security stamp, so that what was issued under the old one is no longer
