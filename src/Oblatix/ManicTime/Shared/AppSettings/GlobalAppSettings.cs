@@ -43,7 +43,8 @@ public class GlobalAppSettings
     public Task<GlobalAppSettingsUpdater> GetUpdaterAsync(CancellationToken cancellationToken) => GetUpdaterForGlobalScopeAsync(cancellationToken);
 
     /// <summary>
-    /// An updater of the last of <paramref name="scopes"/>.
+    /// An updater of the last of <paramref name="scopes"/>. The updater reads and writes that scope
+    /// alone, so <paramref name="readScopes"/> is not used.
     /// </summary>
     public Task<GlobalAppSettingsUpdater> GetUpdaterAsync(SettingsScope[] scopes, SettingsScope[]? readScopes, CancellationToken cancellationToken)
     {
