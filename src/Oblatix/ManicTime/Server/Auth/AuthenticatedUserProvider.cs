@@ -1,5 +1,4 @@
 using System.Security.Claims;
-using Oblatix.ManicTime.Server.Security.ServerRoles;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Auth;
@@ -19,12 +18,4 @@ public class AuthenticatedUserProvider(IHttpContextAccessor httpContextAccessor)
     }
 
     public void ResetUser(ServerUser user) => _user = user;
-}
-
-public class AuthorizationService(IHttpContextAccessor httpContextAccessor)
-{
-    /// <summary>
-    /// True when the request's user is a super moderator: a member of the server role Administrators.
-    /// </summary>
-    public bool IsSuperModeratorPolicyFulfilled() => httpContextAccessor.HttpContext?.User.IsInRole(ServerRoleDatabase.Administrators) == true;
 }

@@ -64,8 +64,3 @@ public class GlobalAppSettingsUpdater : IDisposable
     {
     }
 }
-
-/// <summary>
-/// A custom work time; one of a single local user names that user.
-/// </summary>
-public record CustomWorkTime(string Name, bool HasLocalUser, int? LocalUserId);
