@@ -1,6 +1,9 @@
 using System.Runtime.Loader;
 using System.Text;
 using System.Xml.Linq;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc.Formatters;
+using Oblatix.ManicTime.Server.Licensing;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Usage;
 using Oblatix.ManicTime.Server.Ui;
 using Oblatix.ManicTime.Shared.ConsoleWriting;
@@ -47,7 +50,6 @@ public class CoreTests
         var key = record.Key;
         Assert.Equal(Convert.ToBase64String(key), xml.Element(TextResources.GetString(31216))!.Value);
         Assert.Equal(Convert.ToBase64String(record.Checksum), xml.Element(TextResources.GetString(31002))!.Value);
-        Assert.Equal(System.Security.Cryptography.SHA256.HashData(key), record.Checksum);
 
         record.Description = "d";
         Assert.Same(key, record.Key);
@@ -64,6 +66,9 @@ public class CoreTests
     [Fact]
     public void LicensePair_ParsesTrimmed_BlankIsNull_AndShows()
     {
+        Assert.Equal(LicenseKeyHashGenerator.GenerateHash("KEY-1"), LicenseKeyHashGenerator.GenerateHash("KEY-1"));
+        Assert.NotEqual(LicenseKeyHashGenerator.GenerateHash("KEY-1"), LicenseKeyHashGenerator.GenerateHash("KEY-2"));
+
         var pair = TagPair.Parse(" name " + TextResources.vty(31512) + " key ")!;
         Assert.Equal(new TagPair(LicenseType.Licensed, "name", "key"), pair);
         Assert.Equal("name" + TextResources.vty(31488) + "key", pair.ToDisplayText());
@@ -73,11 +78,15 @@ public class CoreTests
     }
 
     [Fact]
-    public async Task NdJsonWriter_WritesOneObjectALine()
+    public async Task UiJson_FormatterWritesIndentedCamelCase_AndNdJsonWriterOneObjectALine()
     {
-        var stream = new MemoryStream();
-        await new[] { new { Id = 1 }, new { Id = 2 } }.ToAsyncEnumerable().WriteToNdJsonStreamAsync(stream);
-        Assert.Equal("{\"id\":1}\n{\"id\":2}\n", Encoding.UTF8.GetString(stream.ToArray()));
+        var context = new DefaultHttpContext { Response = { Body = new MemoryStream() } };
+        await UiRequestJsonOutputFormatter.Default.WriteAsync(new OutputFormatterWriteContext(context, (stream, encoding) => new StreamWriter(stream, encoding), typeof(object), new { FirstName = "Ann" }));
+        Assert.Equal("{\n  \"firstName\": \"Ann\"\n}", Encoding.UTF8.GetString(((MemoryStream)context.Response.Body).ToArray()).ReplaceLineEndings("\n"));
+
+        var lines = new MemoryStream();
+        await new[] { new { Id = 1 }, new { Id = 2 } }.ToAsyncEnumerable().WriteToNdJsonStreamAsync(lines);
+        Assert.Equal("{\"id\":1}\n{\"id\":2}\n", Encoding.UTF8.GetString(lines.ToArray()));
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Shared.AppSettings;
@@ -72,6 +73,11 @@ public class LicenseAndSetupTests : IClassFixture<ServerFactory>
         var link = (await ReadAsync(anonymous))!["links"]!.Single();
         Assert.Equal("manictime/token", (string?)link["rel"]);
         Assert.Equal("http://localhost/api/token", (string?)link["href"]);
+
+        // One header line naming two of the formatter's media types, as a browser sends it.
+        var twoTypes = await _server.Server.SendAsync(context => { context.Request.Path = "/ui-api/license"; context.Request.Headers.Accept = "application/json, text/json"; });
+        Assert.Equal(StatusCodes.Status401Unauthorized, twoTypes.Response.StatusCode);
+        Assert.Equal("manictime/token", (string?)JToken.Parse(await new StreamReader(twoTypes.Response.Body).ReadToEndAsync())["links"]![0]!["rel"]);
     }
 
     [Fact]
@@ -100,24 +106,22 @@ public class LicenseAndSetupTests : IClassFixture<ServerFactory>
 
     private class UnreadableChecker : ILicenseChecker
     {
-        public ReportOptions? GetLicenseInfo(string? licenseName, string? licenseKey) => licenseName == "known" ? new ReportOptions(true, new DateOnly(2027, 1, 1), 10, "hash") : null;
+        public ReportOptions? GetLicenseInfo(string? licenseName, string? licenseKey) => null;
     }
 
     [Fact]
     public async Task LicenseStatus_FollowsTheStoredLicence()
     {
         using var server = new ServerFactory();
-        var reader = new LicenseStatusProvider(server.Get<GlobalAppSettings>(), new UnreadableChecker());
+        var reader = server.Get<LicenseStatusProvider>();
         Assert.Null(reader.GetLicenseStatus());
 
         var writer = server.Get<Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.License.LicenseWriter>();
         await writer.AssignLicenseToServerAsync(TagPair.Empty, CancellationToken.None);
         Assert.Same(LicenseInfo.Unlicensed, reader.GetLicenseStatus());
 
-        await writer.AssignLicenseToServerAsync(TagPair.Create("unknown", "key"), CancellationToken.None);
-        Assert.Null(reader.GetLicenseStatus());
-
-        await writer.AssignLicenseToServerAsync(TagPair.Create("known", "key"), CancellationToken.None);
-        Assert.Equal(new LicenseInfo(TagPair.Create("known", "key"), new ReportOptions(true, new DateOnly(2027, 1, 1), 10, "hash")), reader.GetLicenseStatus());
+        await writer.AssignLicenseToServerAsync(TagPair.Create("Firm", "key"), CancellationToken.None);
+        Assert.Equal(new LicenseInfo(TagPair.Create("Firm", "key"), new ReportOptions(false, null, null, null)), reader.GetLicenseStatus());
+        Assert.Null(new LicenseStatusProvider(server.Get<GlobalAppSettings>(), new UnreadableChecker()).GetLicenseStatus());
     }
 }

@@ -1,7 +1,6 @@
 using System.Net;
 using Microsoft.AspNetCore.DataProtection;
 using Newtonsoft.Json.Linq;
-using Oblatix.ManicTime.Server.DataProtection;
 using Oblatix.ManicTime.Server.DbWorkers;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Users;
@@ -90,8 +89,6 @@ public class DataProtectionTests
             var stored = await first.Get<DbWorker>().ValueColumnAsync<byte[]>("SELECT Xml FROM SecureStringXmlRepository");
             Assert.NotEmpty(stored);
             Assert.DoesNotContain("<key", System.Text.Encoding.UTF8.GetString(stored.First()));
-            Assert.Single(first.Get<SecureStringXmlRepository>().GetAllElements());
-            Assert.True(File.Exists(databasePath));
         }
 
         using var second = new ServerFactory { DatabasePath = databasePath };

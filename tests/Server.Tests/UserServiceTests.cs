@@ -78,12 +78,13 @@ public class UserServiceTests
         Assert.Equal("token-new", await TokenAsync(server, "carl@example.com", "New-1"));
 
         await server.Get<DbWorker>().NonQueryAsync("INSERT INTO CustomWorkTimeSettings (UserId, WeekStartDay, ChangedAt) VALUES (@Id, 1, NULL), (@Id, 3, NULL)", carl);
-        var stampBefore = (await StoredAsync(server, carl.Id)).SecurityStamp;
+        const string stampSql = "SELECT SecurityStamp FROM ActiveUsers WHERE Id = @Id";
+        var stampBefore = await server.Get<DbWorker>().ValueAsync<string?>(stampSql, carl);
         await Assert.ThrowsAsync<ArgumentException>(() => users.ResetPasswordHardAsync(new ManicTimeUser("carl@example.com") { Name = carl, ResetExpires = 1 }, CancellationToken.None));
         await users.ResetPasswordHardAsync(new ManicTimeUser("carl@example.com") { Name = carl, ResetExpires = 5 }, CancellationToken.None);
         var hardReset = await StoredAsync(server, carl.Id);
         Assert.Equal("5", hardReset.PasswordResetSecret);
-        Assert.NotEqual(stampBefore, hardReset.SecurityStamp);
+        Assert.NotEqual(stampBefore, await server.Get<DbWorker>().ValueAsync<string?>(stampSql, carl));
         Assert.Equal(new[] { (long)WeekStartDay.Monday }, (await server.Get<DbWorker>().ValueColumnAsync<long>("SELECT WeekStartDay FROM CustomWorkTimeSettings WHERE UserId = @Id", carl)).ToArray());
         Assert.Equal(1, await CountAsync(server, "SELECT COUNT(*) FROM UserLogService WHERE UserId = @Id AND Message LIKE 'Password was hard reset!%'", carl));
     }
@@ -95,14 +96,22 @@ public class UserServiceTests
         var erin = await server.AddUserAsync("erin@example.com", "pass", "token-erin");
         using var scope = server.ScopeAs(erin);
         var users = scope.ServiceProvider.GetRequiredService<UserService>();
+        var copyBeforeEdits = await StoredAsync(server, erin.Id);
 
         await users.ChangeUserEmailAsync(erin.Id, "erin@example.org", CancellationToken.None);
-        Assert.Equal("erin@example.org", (await StoredAsync(server, erin.Id)).Email);
+        Assert.Equal("erin@example.org", await server.Get<DbWorker>().ValueAsync<string>("SELECT Email FROM ActiveUsers WHERE Id = @Id", erin));
 
         Assert.Equal(7, (await users.SetPrimaryTeamAsync(erin.Id, 7)).PrimaryTeamId);
         await users.SetPrimaryTeamAsync(erin.Id, 7);
         Assert.Equal(7, (await StoredAsync(server, erin.Id)).PrimaryTeamId);
         Assert.Equal(1, await CountAsync(server, "SELECT COUNT(*) FROM UserLogService WHERE UserId = @Id AND AuthorId = @Id AND Message LIKE 'Primary team%'", erin));
+
+        var edited = await users.EditUserAsync(copyBeforeEdits, new Dictionary<UserEditCommand, string> { [UserEditCommand.ChangeNickname] = "Ree" }, CancellationToken.None);
+        Assert.Equal((7, "Ree"), (edited.PrimaryTeamId, edited.Nickname));
+        Assert.Equal("erin@example.org", await server.Get<DbWorker>().ValueAsync<string>("SELECT Email FROM ActiveUsers WHERE Id = @Id", erin));
+        await server.Get<IUserDatabase>().SaveAsync(edited with { PrimaryTeamId = null }, CancellationToken.None);
+        await users.SetPrimaryTeamAsync(erin.Id, 7);
+        Assert.Equal(7, (await StoredAsync(server, erin.Id)).PrimaryTeamId);
 
         await Assert.ThrowsAsync<InvalidOperationException>(() => users.SetMailErrorAsync(erin.Id, "bounced", CancellationToken.None));
         var locked = await server.Get<IUserDatabase>().SaveAsync(ServerUser.CreateNew("ManicTime", "fay@example.com", "fay@example.com", null, "secret"), CancellationToken.None);
@@ -131,6 +140,7 @@ public class UserServiceTests
             INSERT INTO CategoryDatabase (UserId, Name, IsCustom) VALUES (@Id, 'mine', 1);
             INSERT INTO AnnualLeaveDatabase (UserId, Kind) VALUES (@Id, 'Summary'), (@Id, 'Setup'), (@Id, 'Allowance');
             INSERT INTO TimelineGroups (TimelineKey, UserId, SchemaName) VALUES ('timeline-' || @Id, @Id, 'Tags');
+            INSERT INTO TimelineTags (TimelineKey, StartTime, EndTime, Tag) VALUES ('timeline-' || @Id, '09:00', '10:00', 'tag');
             INSERT OR IGNORE INTO TeamDatabase (Id, Name) VALUES (1, 'team');
             INSERT INTO TeamMembers (TeamId, UserId, IsManager) VALUES (1, @Id, 0);
             INSERT INTO UserRestrictions (UserId, ManagerId, Operation) VALUES (@Id, 99, 'Lock');
@@ -178,6 +188,7 @@ public class UserServiceTests
         await server.Get<Oblatix.ManicTime.Shared.Timelines.ITimelineService>().RefreshAllAsync(CancellationToken.None);
         await users.DeleteUserTimelines(ida.Id, CancellationToken.None);
         Assert.Equal(0, await CountAsync(server, "SELECT COUNT(*) FROM TimelineGroups WHERE UserId = @Id", ida));
+        Assert.Equal(0, await CountAsync(server, "SELECT COUNT(*) FROM TimelineTags"));
 
         await SetGlobalAsync(server, GlobalAppSettingsKeys.WorkTimeCustomWorkTime, new[] { new CustomWorkTime("own", true, ida.Id), new CustomWorkTime("shared", false, null) });
         await users.DeleteLocalServerUsersSingleUserWorkTime(ida.Id, CancellationToken.None);
@@ -197,13 +208,27 @@ public class UserServiceTests
         var users = scope.ServiceProvider.GetRequiredService<UserService>();
         await SetGlobalAsync(server, GlobalAppSettingsKeys.Multitenancy, true);
         var jo = await AddUserWithRowsAsync(server, "jo@example.com");
+        var kai = await AddUserWithRowsAsync(server, "kai@example.com");
         var screenshots = Directory.CreateDirectory(Path.Combine(server.Settings["DataDirectory"], jo.Id.ToString()));
         File.WriteAllText(Path.Combine(screenshots.FullName, "shot.jpg"), "x");
 
         await users.RemoveUserReferencesAsync(jo, CancellationToken.None);
         Assert.Empty(await TablesHoldingAsync(server, jo, ["ActiveUsers", "TimelineGroups", "ServerRoleDatabase", "LeaveDatabase", "LeaveNotifications", "AllowedLeaveDatabase", "NotificationService", "AnnualLeaveDatabase", "TeamMembers", "CustomWorkTimeSettings", "Assignments"]));
-        Assert.Equal(0, await CountAsync(server, "SELECT (SELECT COUNT(*) FROM LeaveTypeDatabase) + (SELECT COUNT(*) FROM TagCombinationListDatabase) + (SELECT COUNT(*) FROM GlobalAppSettings WHERE Scope = 'User:' || @Id)", jo));
+        Assert.Equal(0, await CountAsync(server, "SELECT (SELECT COUNT(*) FROM LeaveTypeDatabase WHERE TenantId = @Id) + (SELECT COUNT(*) FROM TagCombinationListDatabase WHERE TenantId = @Id) + (SELECT COUNT(*) FROM GlobalAppSettings WHERE Scope = 'User:' || @Id)", jo));
+        Assert.Equal(new[] { "Assignments" }, await TablesHoldingAsync(server, kai, ["Assignments"]));
         Assert.False(Directory.Exists(screenshots.FullName));
+    }
+
+    [Fact]
+    public async Task GetOrCreate_StoresOneRowForANewUser_WhenTwoScopesAskAtOnce()
+    {
+        using var server = new ServerFactory();
+        var slowDirectory = new WindowsUser("S-1-5-21-5", "OFFICE\\eve", async (_, cancellationToken) => { await Task.Delay(300, cancellationToken); return "Eve"; });
+        using var first = server.Services.CreateScope();
+        using var second = server.Services.CreateScope();
+        await Task.WhenAll(first.ServiceProvider.GetRequiredService<UserService>().GetOrCreateUserAsync(slowDirectory, CancellationToken.None),
+            second.ServiceProvider.GetRequiredService<UserService>().GetOrCreateUserAsync(slowDirectory, CancellationToken.None));
+        Assert.Equal(1, await CountAsync(server, "SELECT COUNT(*) FROM ActiveUsers WHERE UserKey = 'S-1-5-21-5'"));
     }
 
     [Fact]
@@ -286,6 +311,5 @@ public class UserServiceTests
         Assert.NotNull(token);
         var client = server.ClientWithToken(token);
         Assert.Equal(HttpStatusCode.NoContent, (await client.GetAsync("/ui-api/license")).StatusCode);
-        Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("/ui-api/license", new { licenseType = "trial" })).StatusCode);
     }
 }

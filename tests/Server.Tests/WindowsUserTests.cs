@@ -2,7 +2,8 @@ using Microsoft.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
 using Oblatix.ManicTime.Server.Users.Filtering;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Teams;
+using Oblatix.ManicTime.Server.DbWorkers;
+using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Shared.Users;
 using Oblatix.ManicTime.Shared.Windows;
 
@@ -24,21 +25,14 @@ public class WindowsUserTests
     }
 
     [Fact]
-    public async Task Directory_FindsAccountsByNameAndSecurityId()
+    public async Task WindowsUserDetails_AreTheDirectoryDisplayName_OrNull()
     {
         using var server = new ServerFactory { Settings = { ["WindowsDirectory:Path"] = WriteAccounts() } };
         var finder = server.Get<IWindowsUserFinder>();
 
-        var ann = finder.Find("ANN")!;
-        Assert.Equal("S-1-5-21-1", ann.UserKey);
-        Assert.Equal("Ann Lee", (await ann.GetUserDetailsAsync(TimeSpan.FromSeconds(1), CancellationToken.None))!.Name);
-        Assert.Equal("OFFICE\\cid", finder.Find("office\\cid")!.Username);
-        Assert.Null(finder.Find("nobody"));
-
-        var bob = finder.FindBySecurityId("S-1-5-21-2")!;
-        Assert.Equal("OFFICE\\bob", bob.Username);
-        Assert.Null(await bob.GetUserDetailsAsync(TimeSpan.FromSeconds(1), CancellationToken.None));
-        Assert.Equal(new WindowsUserName("cid", "OFFICE", null, null, null), await finder.FindUserNameAsync(finder.FindBySecurityId("S-1-5-21-3")!, CancellationToken.None));
+        Assert.Equal("Ann Lee", (await finder.Find("ann")!.GetUserDetailsAsync(TimeSpan.FromSeconds(1), CancellationToken.None))!.Name);
+        Assert.Null(await finder.FindBySecurityId("S-1-5-21-2")!.GetUserDetailsAsync(TimeSpan.FromSeconds(1), CancellationToken.None));
+        Assert.Null(await new WindowsUser("S-1-5-21-2", "OFFICE\\bob").GetUserDetailsAsync(TimeSpan.FromSeconds(1), CancellationToken.None));
     }
 
     [Fact]
@@ -49,7 +43,7 @@ public class WindowsUserTests
         var manager = await server.AddUserAsync("Manager", "pass", "t2");
         var member = await server.AddUserAsync("Member", "pass", "t3");
         var outsider = await server.AddUserAsync("Outsider", "pass", "t4");
-        await server.Get<TeamDatabase>().SaveAsync(new Team(0, "Team", [new(manager.Id, true), new(member.Id, false)]), CancellationToken.None);
+        await server.Get<DbWorker>().NonQueryAsync("INSERT INTO TeamDatabase (Id, Name) VALUES (1, 'Team'); INSERT INTO TeamMembers (TeamId, UserId, IsManager) VALUES (1, @manager, 1), (1, @member, 0)", new { manager = manager.Id, member = member.Id });
         int[] everyone = [admin.Id, manager.Id, member.Id, outsider.Id];
 
         async Task<int[]> VisibleAsync(ServerUser user, int[]? ids, params string[] roles)

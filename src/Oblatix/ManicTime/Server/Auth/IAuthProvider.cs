@@ -1,5 +1,3 @@
-using Oblatix.ManicTime.Shared.Users;
-
 namespace Oblatix.ManicTime.Server.Auth;
 
 /// <summary>
@@ -7,5 +5,4 @@ namespace Oblatix.ManicTime.Server.Auth;
 /// </summary>
 public interface IAuthProvider
 {
-    Task<ManicTimeUser?> AuthenticateAsync(string username, string password, CancellationToken cancellationToken);
 }

@@ -5,7 +5,7 @@ using Microsoft.Data.Sqlite;
 namespace Oblatix.ManicTime.Server.DbWorkers;
 
 /// <summary>
-/// Runs SQL on the server's one SQLite database; parameters come from anonymous objects as @name.
+/// Runs SQL on the server's one SQLite database, with foreign keys on; parameters come from anonymous objects as @name.
 /// </summary>
 public class DbWorker
 {
@@ -13,7 +13,7 @@ public class DbWorker
 
     public DbWorker(IConfiguration configuration)
     {
-        _connectionString = new SqliteConnectionStringBuilder { DataSource = configuration["Database:Path"] ?? "server.db" }.ToString();
+        _connectionString = new SqliteConnectionStringBuilder { DataSource = configuration["Database:Path"] ?? "server.db", ForeignKeys = true }.ToString();
     }
 
     public SqliteConnection Open()

@@ -5,10 +5,18 @@ namespace Oblatix.ManicTime.Server.Users;
 
 /// <summary>
 /// Users from ActiveUsers kept in memory; ReloadUserAsync reads one anew after its row changed.
+/// A user saved or deleted through the user store is read anew on its next request.
 /// </summary>
-public class UserCacheService(IUserDatabase userDatabase)
+public class UserCacheService
 {
+    private readonly IUserDatabase userDatabase;
     private readonly ConcurrentDictionary<int, ServerUser> _users = new();
+
+    public UserCacheService(IUserDatabase userDatabase)
+    {
+        this.userDatabase = userDatabase;
+        userDatabase.UserChanged += userId => _users.TryRemove(userId, out _);
+    }
 
     public async Task<ServerUser?> GetUserAsync(int userId, CancellationToken cancellationToken)
     {

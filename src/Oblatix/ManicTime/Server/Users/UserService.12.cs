@@ -27,8 +27,12 @@ public partial class UserService : IUserService
 
     private ILogger<UserService> logger => _logger;
 
+    /// <summary>
+    /// Applies the commands to the stored row of the user, so that changes made since the given copy was read stay.
+    /// </summary>
     public async Task<ServerUser> EditUserAsync(ServerUser user, IReadOnlyDictionary<UserEditCommand, string> commands, CancellationToken cancellationToken)
     {
+        user = await cacheService.ReloadUserAsync(user.Id, cancellationToken);
         foreach (var (command, value) in commands)
             user = user.Apply(command, value);
         return await _userDatabase.SaveAsync(user, cancellationToken);

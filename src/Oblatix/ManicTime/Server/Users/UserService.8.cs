@@ -90,7 +90,7 @@ namespace Oblatix.ManicTime.Server.Users
 				await updater.CommitAsync(cancellationToken).ConfigureAwait(false);
 			}
 
-			// With tenancy on, every assignment was already deleted above; otherwise only this
+			// With tenancy on, the tenant's assignments were already deleted above; otherwise only this
 			// user's assignments are removed.
 			if (!_multitenancySettings.Enabled)
 			{

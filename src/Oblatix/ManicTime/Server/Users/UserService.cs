@@ -51,7 +51,7 @@ public partial class UserService : IUserService
 
     public bool CanEditUsers { get; } = true;
 
-    private readonly AsyncLockWithKey _getOrCreateUserLock = new(true);
+    private static readonly AsyncLockWithKey _getOrCreateUserLock = new(true);
 
     public UserService(
         IUserDatabase userDatabase,

@@ -39,15 +39,13 @@ public class TeamDatabase
     }
 
     /// <summary>
-    /// Inserts a new team (Id 0) or replaces the stored one with its members; returns the stored team.
+    /// Replaces the stored team with its members; returns the stored team.
     /// </summary>
     public async Task<Team> SaveAsync(Team team, CancellationToken cancellationToken)
     {
         await using var connection = await _db.OpenAsync(cancellationToken);
         await using var transaction = await connection.BeginTransactionAsync(cancellationToken);
-        var id = team.Id == 0
-            ? await connection.ExecuteScalarAsync<int>("INSERT INTO TeamDatabase (Name) VALUES (@Name); SELECT last_insert_rowid();", team, transaction)
-            : team.Id;
+        var id = team.Id;
         await connection.ExecuteAsync("UPDATE TeamDatabase SET Name = @Name WHERE Id = @id; DELETE FROM TeamMembers WHERE TeamId = @id", new { team.Name, id }, transaction);
         foreach (var member in team.Members)
             await connection.ExecuteAsync("INSERT INTO TeamMembers (TeamId, UserId, IsManager) VALUES (@id, @UserId, @IsManager)", new { id, member.UserId, member.IsManager }, transaction);

@@ -41,7 +41,7 @@ public class TimelineService : ITimelineService
 
     public async Task DeleteTimelineAsync(string timelineKey, string reason, int? deletedByUserId, CancellationToken cancellationToken)
     {
-        await _db.NonQueryAsync("DELETE FROM TimelineTags WHERE TimelineKey = @timelineKey; DELETE FROM TimelineGroups WHERE TimelineKey = @timelineKey", new { timelineKey }, cancellationToken);
+        await _db.NonQueryAsync("DELETE FROM TimelineGroups WHERE TimelineKey = @timelineKey", new { timelineKey }, cancellationToken);
         (await GetAllAsync(cancellationToken)).TryRemove(timelineKey, out _);
         ApplicationLog.WriteInfo($"Timeline {timelineKey} deleted by {deletedByUserId?.ToString() ?? "the server"}: {reason}");
     }

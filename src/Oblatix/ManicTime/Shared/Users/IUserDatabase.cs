@@ -2,6 +2,11 @@ namespace Oblatix.ManicTime.Shared.Users;
 
 public interface IUserDatabase
 {
+    /// <summary>
+    /// Raised with the user's id after its row was saved or deleted.
+    /// </summary>
+    event Action<int>? UserChanged;
+
     Task<ServerUser[]> GetAsync(UserDatabaseQuery query, CancellationToken cancellationToken);
 
     /// <summary>

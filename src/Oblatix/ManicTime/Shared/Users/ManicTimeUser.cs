@@ -59,6 +59,4 @@ public class ManicTimeUser : IUserSource
     {
         return Task.FromResult<UserDetails?>(new UserDetails { DisplayName = DisplayName });
     }
-
-    public override string ToString() => UserType + "/" + UserKey;
 }

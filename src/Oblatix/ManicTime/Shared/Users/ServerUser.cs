@@ -26,7 +26,6 @@ public record ServerUser
     public string? LastName { get; init; }
     public string? Nickname { get; init; }
     public string? WindowsName { get; init; }
-    public string? Email { get; init; }
     public string? Password { get; init; }
     public string? Token { get; init; }
     public string? CookieSecret { get; init; }
@@ -38,7 +37,6 @@ public record ServerUser
     public bool Active { get; init; } = true;
     public bool Archived { get; init; }
     public bool Deleted { get; init; }
-    public string? SecurityStamp { get; init; }
     public int Version { get; init; }
 
     /// <summary>
@@ -93,7 +91,6 @@ public record ServerUser
             LastName = Text("LastName"),
             Nickname = Text("Nickname"),
             WindowsName = Text("WindowsName"),
-            Email = Text("Email"),
             Password = Text("PasswordMd5Hash"),
             Token = Text("Token"),
             CookieSecret = Text("CookieSecret"),
@@ -105,7 +102,6 @@ public record ServerUser
             Active = Flag("Active"),
             Archived = Flag("Archived"),
             Deleted = Flag("Deleted"),
-            SecurityStamp = Text("SecurityStamp"),
             Version = Convert.ToInt32(record["Version"]),
         };
     }

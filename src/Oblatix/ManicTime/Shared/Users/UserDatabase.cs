@@ -7,10 +7,12 @@ namespace Oblatix.ManicTime.Shared.Users;
 /// </summary>
 public class UserDatabase : IUserDatabase
 {
-    private const string Columns = "UserType, UserKey, Username, DisplayName, FirstName, LastName, Nickname, WindowsName, Email, PasswordMd5Hash, Token, CookieSecret, " +
-                                   "LockSecret, PasswordResetSecret, PasswordResetDate, AuthenticationError, PrimaryTeamId, Active, Archived, Deleted, SecurityStamp, Version";
+    private const string Columns = "UserType, UserKey, Username, DisplayName, FirstName, LastName, Nickname, WindowsName, PasswordMd5Hash, Token, CookieSecret, " +
+                                   "LockSecret, PasswordResetSecret, PasswordResetDate, AuthenticationError, PrimaryTeamId, Active, Archived, Deleted, Version";
 
     private readonly DbWorker _db;
+
+    public event Action<int>? UserChanged;
 
     public UserDatabase(DbWorker db)
     {
@@ -24,8 +26,6 @@ public class UserDatabase : IUserDatabase
             sql += " AND UserType = @UserType AND UserKey = @UserKey";
         if (query.UserIds != null)
             sql += " AND Id IN @UserIds";
-        if (!query.IncludeArchived)
-            sql += " AND Archived = 0";
         if (!query.IncludeMarkedAsDeleted)
             sql += " AND Deleted = 0";
         return _db.ObjectColumnAsync(sql + " ORDER BY Id", query, ServerUser.LoadServerUser, cancellationToken);
@@ -35,9 +35,9 @@ public class UserDatabase : IUserDatabase
     {
         var values = new
         {
-            user.Id, user.UserType, user.UserKey, user.Username, user.DisplayName, user.FirstName, user.LastName, user.Nickname, user.WindowsName, user.Email,
+            user.Id, user.UserType, user.UserKey, user.Username, user.DisplayName, user.FirstName, user.LastName, user.Nickname, user.WindowsName,
             PasswordMd5Hash = user.Password, user.Token, user.CookieSecret, user.LockSecret, user.PasswordResetSecret, user.PasswordResetDate,
-            user.AuthenticationError, user.PrimaryTeamId, user.Active, user.Archived, user.Deleted, user.SecurityStamp, user.Version
+            user.AuthenticationError, user.PrimaryTeamId, user.Active, user.Archived, user.Deleted, user.Version
         };
         var id = user.Id;
         if (id == 0)
@@ -50,6 +50,7 @@ public class UserDatabase : IUserDatabase
             var assignments = string.Join(", ", Columns.Split(", ").Select(column => $"{column} = @{column}"));
             await _db.NonQueryAsync($"UPDATE ActiveUsers SET {assignments} WHERE Id = @Id", values, cancellationToken);
         }
+        UserChanged?.Invoke(id);
         return (await GetAsync(UserDatabaseQuery.All.WithUserId(id) with { IncludeMarkedAsDeleted = true }, cancellationToken)).Single();
     }
 
@@ -75,8 +76,9 @@ public class UserDatabase : IUserDatabase
         return (await _db.ValueColumnAsync<int>("SELECT Id FROM ActiveUsers", null, cancellationToken)).ToArray();
     }
 
-    public Task DeleteAsync(int userId, CancellationToken cancellationToken)
+    public async Task DeleteAsync(int userId, CancellationToken cancellationToken)
     {
-        return _db.NonQueryAsync("DELETE FROM ActiveUsers WHERE Id = @userId", new { userId }, cancellationToken);
+        await _db.NonQueryAsync("DELETE FROM ActiveUsers WHERE Id = @userId", new { userId }, cancellationToken);
+        UserChanged?.Invoke(userId);
     }
 }

@@ -10,7 +10,6 @@ public record UserDatabaseQuery
     public string? UserType { get; init; }
     public string? UserKey { get; init; }
     public int[]? UserIds { get; init; }
-    public bool IncludeArchived { get; init; } = true;
     public bool IncludeMarkedAsDeleted { get; init; }
 
     public UserDatabaseQuery WithUserTypeAndKey(string userType, string userKey) => this with { UserType = userType, UserKey = userKey };

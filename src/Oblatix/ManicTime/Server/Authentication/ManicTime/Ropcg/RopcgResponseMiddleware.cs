@@ -44,7 +44,7 @@ namespace Oblatix.ManicTime.Server.Authentication.ManicTime.Ropcg
                 );
                 var cht = context.Request.Headers[HeaderNames.Accept].FirstOrDefault() ?? context.Request.Headers[HeaderNames.ContentType].FirstOrDefault() ?? "";
                 var acceptHeaderMediaTypes = cht.Split(',').Select(a => a.Trim());
-                var selectedMediaType = format.SupportedMediaTypes.SingleOrDefault(a => {
+                var selectedMediaType = format.SupportedMediaTypes.FirstOrDefault(a => {
                     var smt = a;
                     return acceptHeaderMediaTypes.Any(c => c.Equals(smt, System.StringComparison.OrdinalIgnoreCase));
                 });                
