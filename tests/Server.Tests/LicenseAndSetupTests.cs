@@ -121,7 +121,7 @@ public class LicenseAndSetupTests : IClassFixture<ServerFactory>
         Assert.Same(LicenseInfo.Unlicensed, reader.GetLicenseStatus());
 
         await writer.AssignLicenseToServerAsync(TagPair.Create("Firm", "key"), CancellationToken.None);
-        Assert.Equal(new LicenseInfo(TagPair.Create("Firm", "key"), new ReportOptions(false, null, null, null)), reader.GetLicenseStatus());
+        Assert.Equal(new LicenseInfo(TagPair.Create("Firm", "key"), new ReportOptions(false, null, null, null!)), reader.GetLicenseStatus());
         Assert.Null(new LicenseStatusProvider(server.Get<GlobalAppSettings>(), new UnreadableChecker()).GetLicenseStatus());
     }
 }
