@@ -102,6 +102,7 @@ public class LicenseAndSetupTests : IClassFixture<ServerFactory>
         Assert.Equal("Locked", await CheckAsync("Locked"));
         Assert.Equal("Invalid", await CheckAsync("nobody"));
         Assert.Equal("Invalid", await CheckAsync(""));
+        Assert.Equal(HttpStatusCode.Forbidden, (await _server.ClientWithToken("token-plain").GetAsync("/ui-api/setup/checkUser?clientUsername=Plain")).StatusCode);
     }
 
     private class UnreadableChecker : ILicenseChecker

@@ -81,9 +81,9 @@ public class UserServiceTests
         const string stampSql = "SELECT SecurityStamp FROM ActiveUsers WHERE Id = @Id";
         var stampBefore = await server.Get<DbWorker>().ValueAsync<string?>(stampSql, carl);
         await Assert.ThrowsAsync<ArgumentException>(() => users.ResetPasswordHardAsync(new ManicTimeUser("carl@example.com") { Name = carl, ResetExpires = 1 }, CancellationToken.None));
-        await users.ResetPasswordHardAsync(new ManicTimeUser("carl@example.com") { Name = carl, ResetExpires = 5 }, CancellationToken.None);
+        await users.ResetPasswordHardAsync(new ManicTimeUser("carl@example.com", passwordResetSecret: "hard-1") { Name = carl, ResetExpires = 5 }, CancellationToken.None);
         var hardReset = await StoredAsync(server, carl.Id);
-        Assert.Equal("5", hardReset.PasswordResetSecret);
+        Assert.Equal("hard-1", TripleDesCipher.Decrypt(hardReset.PasswordResetSecret!));
         Assert.NotEqual(stampBefore, await server.Get<DbWorker>().ValueAsync<string?>(stampSql, carl));
         Assert.Equal(new[] { (long)WeekStartDay.Monday }, (await server.Get<DbWorker>().ValueColumnAsync<long>("SELECT WeekStartDay FROM CustomWorkTimeSettings WHERE UserId = @Id", carl)).ToArray());
         Assert.Equal(1, await CountAsync(server, "SELECT COUNT(*) FROM UserLogService WHERE UserId = @Id AND Message LIKE 'Password was hard reset!%'", carl));
@@ -248,7 +248,7 @@ public class UserServiceTests
 
         var ann = created[0];
         await users.UpdateNamesFromActiveDirectoryAsync([ann with { WindowsName = "old" }], CancellationToken.None);
-        Assert.Equal((ann.Version + 1, (string?)null, (string?)null), ((await StoredAsync(server, ann.Id)).Version, (await StoredAsync(server, ann.Id)).WindowsName, (await StoredAsync(server, ann.Id)).FirstName));
+        Assert.Equal((ann.Version + 1, (string?)null, "Ann", "annie"), ((await StoredAsync(server, ann.Id)).Version, (await StoredAsync(server, ann.Id)).WindowsName, (await StoredAsync(server, ann.Id)).FirstName, (await StoredAsync(server, ann.Id)).Nickname));
         var bob = await server.Get<IUserDatabase>().SaveAsync(ServerUser.CreateNew("Windows", "S-1-5-21-2", "OFFICE\\bob", "Bob Ray Jones"), CancellationToken.None);
         await users.UpdateNamesFromActiveDirectoryAsync([bob], CancellationToken.None);
         var bobNames = await StoredAsync(server, bob.Id);

@@ -33,6 +33,14 @@ public class WindowsUserTests
         Assert.Equal("Ann Lee", (await finder.Find("ann")!.GetUserDetailsAsync(TimeSpan.FromSeconds(1), CancellationToken.None))!.Name);
         Assert.Null(await finder.FindBySecurityId("S-1-5-21-2")!.GetUserDetailsAsync(TimeSpan.FromSeconds(1), CancellationToken.None));
         Assert.Null(await new WindowsUser("S-1-5-21-2", "OFFICE\\bob").GetUserDetailsAsync(TimeSpan.FromSeconds(1), CancellationToken.None));
+
+        // A lookup that blocks past the timeout, and one whose task is cancelled before it starts.
+        var blocking = new WindowsUser("S-1-5-21-4", "OFFICE\\dan", (_, _) => Task.Run(() => { Thread.Sleep(5000); return (string?)"Dan"; }));
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+        Assert.Null(await blocking.GetUserDetailsAsync(TimeSpan.FromMilliseconds(100), CancellationToken.None));
+        Assert.True(watch.Elapsed < TimeSpan.FromSeconds(3));
+        var notStarted = new WindowsUser("S-1-5-21-4", "OFFICE\\dan", (_, token) => Task.Run(() => (string?)"Dan", token));
+        Assert.Null(await notStarted.GetUserDetailsAsync(TimeSpan.FromSeconds(1), new CancellationToken(true)));
     }
 
     [Fact]

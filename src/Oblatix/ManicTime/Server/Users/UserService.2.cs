@@ -84,7 +84,7 @@ public partial class UserService : IUserService
             await db.NonQueryAsync(setPasswordSql, new
             {
                 serverUserId,
-                resetSecret = manicTimeUser.ResetExpires
+                resetSecret = manicTimeUser.GetPasswordResetSecret()
             }, cancellationToken);
 
             // Only the current custom work-time settings row, where ChangedAt is NULL, supplies

@@ -184,7 +184,7 @@ public partial class UserService : IUserService
             void UpdateField(UserEditCommand command, string set, Func<string[], string> get, Dictionary<UserEditCommand, string> commands)
             {
                 // A field is filled from the stored name only when the directory gives no value
-                // for it. A non-blank directory value adds no command here.
+                // for it. A non-blank directory value is written as is.
                 if (string.IsNullOrWhiteSpace(set))
                 {
                     // Splits the stored name once and reuses it for all three fields. The split
@@ -194,6 +194,8 @@ public partial class UserService : IUserService
                     if (parts.Length != 0)
                         commands[command] = get(parts);
                 }
+                else
+                    commands[command] = set;
             }
 
             // These two commands are always present, so Count is at least 2 and EditUserAsync runs

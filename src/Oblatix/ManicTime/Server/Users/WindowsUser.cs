@@ -64,7 +64,15 @@ public class WindowsUser : IUserSource
         using (var timeoutCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
         {
             timeoutCancellationTokenSource.CancelAfter(timeout);
-            displayName = await _getDisplayNameBySidAsync(UserKey, timeoutCancellationTokenSource.Token);
+            // The wait ends on cancellation even while a blocking lookup still runs.
+            try
+            {
+                displayName = await _getDisplayNameBySidAsync(UserKey, timeoutCancellationTokenSource.Token).WaitAsync(timeoutCancellationTokenSource.Token);
+            }
+            catch (OperationCanceledException)
+            {
+                return null;
+            }
         }
 
         // An empty display name counts as none, so callers get null rather than details with a

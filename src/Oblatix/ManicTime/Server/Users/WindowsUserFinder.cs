@@ -104,7 +104,7 @@ public class WindowsUserFinder : IWindowsUserFinder
             {
                 // Null when the identifier is unknown in this context, so the caller moves on to
                 // the next context.
-                var userPrincipal = UserPrincipal.FindByIdentity(principalContext, securityIdentifier);
+                using var userPrincipal = UserPrincipal.FindByIdentity(principalContext, securityIdentifier);
                 if (userPrincipal != null)
                 {
                     return userPrincipal.DisplayName;
@@ -130,7 +130,7 @@ public class WindowsUserFinder : IWindowsUserFinder
             {
                 var account = new SecurityIdentifier(source.UserKey).Translate(typeof(NTAccount)).Value.Split('\\');
                 using var principalContext = new PrincipalContext(account[0].Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase) ? ContextType.Machine : ContextType.Domain);
-                var userPrincipal = UserPrincipal.FindByIdentity(principalContext, IdentityType.Sid, source.UserKey);
+                using var userPrincipal = UserPrincipal.FindByIdentity(principalContext, IdentityType.Sid, source.UserKey);
                 return new WindowsUserName(account[^1], account.Length > 1 ? account[0] : "", userPrincipal?.GivenName, userPrincipal?.Surname, userPrincipal?.Name);
             }
             catch (Exception exception)

@@ -46,9 +46,14 @@ public class ManicTimeUser : IUserSource
     public object? Name { get; init; }
 
     /// <summary>
-    /// The value a hard password reset stores as the reset secret; it must be greater than 1.
+    /// A hard password reset requires it to be greater than 1.
     /// </summary>
     public int ResetExpires { get; init; }
+
+    /// <summary>
+    /// The reset secret as the database keeps it, encrypted; null when there is none.
+    /// </summary>
+    public string? GetPasswordResetSecret() => PasswordResetSecret == null ? null : TripleDesCipher.Encrypt(PasswordResetSecret);
 
     /// <summary>
     /// True when the user name is an e-mail address.

@@ -58,6 +58,7 @@ public class SetupController : Controller
         bool updateClientPassword,
         CancellationToken cancellationToken)
     {
+        _authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
         try
         {
             if (string.IsNullOrEmpty(clientUsername))
@@ -151,7 +152,7 @@ public class SetupController : Controller
                         server.Username = model.ClientUsername.Trim();
                         // Find the user by username and get their token
                         var users = await _userDatabase.GetAsync(
-                            UserDatabaseQuery.All.WithUserTypeAndKey("ManicTime", model.ClientUsername.ToLower()),
+                            UserDatabaseQuery.All.WithUserTypeAndKey("ManicTime", server.Username.ToLower()),
                             CancellationToken.None);
                         var user = users.SingleOrDefault(a => a.LockSecret == null);
                         server.AccessToken = user?.Token;
