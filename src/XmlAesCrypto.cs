@@ -8,13 +8,13 @@ internal static class XmlAesCrypto
     private static Func<byte[]> GetKey;
     private static Func<byte[]> GetIV;
 
-    internal static void SetKey(byte[] keyBase64) {
-        GetKey = () => keyBase64;
+    internal static void SetKey(byte[] key) {
+        GetKey = () => key;
     }
 
-    internal static void SetIv(byte[] ivBase64)
+    internal static void SetIv(byte[] iv)
     {
-        GetIV = () => ivBase64;
+        GetIV = () => iv;
     }
 
     public static byte[] EncryptXml(XElement plainText)

@@ -31,13 +31,13 @@ namespace Oblatix.ManicTime.Server
         /// <summary>
         /// Creates error message for timeline
         /// </summary>
-        /// <param name="ex">Exception fro error</param>
+        /// <param name="ex">Exception for error</param>
         /// <param name="timelineKey">Timeline key</param>
         /// <param name="cancellationToken"></param>
         /// <returns>String with error message</returns>
         public async Task<string> CreateTimelineErrorMessageAsync(Exception ex, string timelineKey, CancellationToken cancellationToken)
         {
-            var timelineInfo = await CreateTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+            var timelineInfo = await GetTimelineInfoAsync(timelineKey, cancellationToken).ConfigureAwait(false);
             if (timelineInfo == null)
             {
                 return $"Error on timeline {timelineKey}. {ex}";
@@ -47,7 +47,7 @@ namespace Oblatix.ManicTime.Server
 
         #region private helper methods
 
-        private async Task<Tuple<string, string, string, string>?> CreateTimelineAsync(string timelineKey, CancellationToken cancellationToken)
+        private async Task<Tuple<string, string, string, string>?> GetTimelineInfoAsync(string timelineKey, CancellationToken cancellationToken)
         {
             try
             {

@@ -71,7 +71,7 @@ public class UiRequestAuthenticationMiddleware
 
             var policyEvaluator = context.RequestServices.GetRequiredService<IPolicyEvaluator>();
 
-            // Barer tokens are scoped role based but may contain user and environment claims (or other claims based on configuration)
+            // Bearer tokens are scoped role based but may contain user and environment claims (or other claims based on configuration)
 
             await policyEvaluator.AuthenticateAsync(policy, context);
         }

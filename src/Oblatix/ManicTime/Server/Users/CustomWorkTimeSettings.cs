@@ -8,7 +8,7 @@ public record CustomWorkTimeSettings(WeekStartDay WeekStartDay)
     /// <summary>
     /// Settings that leave everything unspecified.
     /// </summary>
-    public static CustomWorkTimeSettings CreateUnspecALl() => new(WeekStartDay.Unspecified);
+    public static CustomWorkTimeSettings CreateAllUnspecified() => new(WeekStartDay.Unspecified);
 }
 
 public enum WeekStartDay

@@ -101,12 +101,12 @@ public partial class UserService : IUserService
             {
                 await DeleteCustomWorkTimeSettingsAsync(serverUserId, cancellationToken);
 
-                CustomWorkTimeSettings redirectSettings = CustomWorkTimeSettings.CreateUnspecALl() with
+                CustomWorkTimeSettings unspecifiedSettings = CustomWorkTimeSettings.CreateAllUnspecified() with
                 {
                     WeekStartDay = currentDay.Value
                 };
 
-                await SetCustomWorkTimeSettingsAsync(serverUserId, redirectSettings, cancellationToken);
+                await SetCustomWorkTimeSettingsAsync(serverUserId, unspecifiedSettings, cancellationToken);
             }
 
             // The user appears as both subject and actor of this log entry.

@@ -40,12 +40,12 @@ public partial class UserService : IUserService
         var users = await _userDatabase
             .GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), cancellationToken)
             .ConfigureAwait(false);
-        var userRaw = users.SingleOrDefault();
+        var existingUser = users.SingleOrDefault();
 
-        if (userRaw == null || !string.IsNullOrEmpty(userRaw.LockSecret))
+        if (existingUser == null || !string.IsNullOrEmpty(existingUser.LockSecret))
             return null;
 
-        var result = userRaw.ForgetPassword(TripleDesCipher.Encrypt(manicTimeUser.PasswordResetSecret), manicTimeUser.PasswordResetDate.Value);
+        var result = existingUser.ForgetPassword(TripleDesCipher.Encrypt(manicTimeUser.PasswordResetSecret), manicTimeUser.PasswordResetDate.Value);
 
         return await _userDatabase.SaveAsync(result, cancellationToken).ConfigureAwait(false);
     }

@@ -88,12 +88,12 @@ public partial class UserService : IUserService
             cancellationToken
         ).ConfigureAwait(false);
 
-        var adUser = users.SingleOrDefault();
+        var existingUser = users.SingleOrDefault();
 
-        if (adUser is null) return null;
+        if (existingUser is null) return null;
 
         // Lock and save
-        var lockedUser = adUser.Lock(TripleDesCipher.Encrypt(manicTimeUser.LockSecret));
+        var lockedUser = existingUser.Lock(TripleDesCipher.Encrypt(manicTimeUser.LockSecret));
         var savedUser = await _userDatabase.SaveAsync(lockedUser, cancellationToken).ConfigureAwait(false);
 
         return savedUser;

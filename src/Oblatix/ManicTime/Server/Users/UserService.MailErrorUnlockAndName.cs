@@ -69,8 +69,8 @@ namespace Oblatix.ManicTime.Server.Users
         public async Task UpdateNameFromActiveDirectory(ServerUser user, CancellationToken cancellationToken)
         {
             using var profiler = Profiler.Task($"{nameof(UserService)}.{nameof(UpdateNameFromActiveDirectory)}");
-            var authenticationTypes = _globalAppSettings.GetSnapshot().AuthenticationType();
-            var windowsUser = authenticationTypes == "Windows"
+            var authenticationType = _globalAppSettings.GetSnapshot().AuthenticationType();
+            var windowsUser = authenticationType == "Windows"
                 ? _windowsUserFinder.FindBySecurityId(user.UserKey)
                 : null;
             
@@ -81,9 +81,9 @@ namespace Oblatix.ManicTime.Server.Users
                 if (displayName != null && user.DisplayName != displayName
                     || user.Username != windowsUser.Username)
                 {
-                    var saveUser = user.Update(windowsUser.Username, displayName ?? user.DisplayName, user.UserKey);
+                    var updatedUser = user.Update(windowsUser.Username, displayName ?? user.DisplayName, user.UserKey);
                     
-                    await _userDatabase.SaveAsync(saveUser, cancellationToken)
+                    await _userDatabase.SaveAsync(updatedUser, cancellationToken)
                         .ConfigureAwait(false);
                 }
             }

@@ -20,7 +20,7 @@ public class WindowsUserFinder : IWindowsUserFinder
     [SupportedOSPlatform("windows")]
     public WindowsUser? Find(string username)
     {
-        // NT User agument has username@domain or Domain\username
+        // NT User argument has username@domain or Domain\username
         
         var windowsUsername = username.Contains('\\') || username.Contains('@') ? username : SharedWindowsHelper.GetMachineNetBiosDomain() + "\\" + username;
         // A bare name gets the machine's NetBIOS domain prepended, e.g. "name" becomes

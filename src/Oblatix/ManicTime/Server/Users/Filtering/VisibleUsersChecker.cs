@@ -6,7 +6,7 @@ using Oblatix.ManicTime.Shared.Users;
 namespace Oblatix.ManicTime.Server.Users.Filtering;
 
 /// <summary>
-/// This classes checks which users are visible for current user doing request
+/// This class checks which users are visible for current user doing request
 /// </summary>
 public class VisibleUsersChecker
 {

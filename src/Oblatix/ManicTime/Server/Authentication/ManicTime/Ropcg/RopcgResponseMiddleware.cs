@@ -34,7 +34,7 @@ namespace Oblatix.ManicTime.Server.Authentication.ManicTime.Ropcg
                 {
                     Links = new[] { V3Link.Create("manictime/token", uris.Token()) }.ToArray()
                 };
-                var format = options.Value.OutputFormatters.OfType<NewtonsoftJsonOutputFormatter>().First();
+                var formatter = options.Value.OutputFormatters.OfType<NewtonsoftJsonOutputFormatter>().First();
 
                 var writerContext = new OutputFormatterWriteContext(
                     context.Response.HttpContext,
@@ -42,9 +42,9 @@ namespace Oblatix.ManicTime.Server.Authentication.ManicTime.Ropcg
                     typeof(V3HomeResource),
                     resource
                 );
-                var cht = context.Request.Headers[HeaderNames.Accept].FirstOrDefault() ?? context.Request.Headers[HeaderNames.ContentType].FirstOrDefault() ?? "";
-                var acceptHeaderMediaTypes = cht.Split(',').Select(a => a.Trim());
-                var selectedMediaType = format.SupportedMediaTypes.FirstOrDefault(a => {
+                var mediaTypeHeader = context.Request.Headers[HeaderNames.Accept].FirstOrDefault() ?? context.Request.Headers[HeaderNames.ContentType].FirstOrDefault() ?? "";
+                var acceptHeaderMediaTypes = mediaTypeHeader.Split(',').Select(a => a.Trim());
+                var selectedMediaType = formatter.SupportedMediaTypes.FirstOrDefault(a => {
                     var smt = a;
                     return acceptHeaderMediaTypes.Any(c => c.Equals(smt, System.StringComparison.OrdinalIgnoreCase));
                 });                
@@ -54,7 +54,7 @@ namespace Oblatix.ManicTime.Server.Authentication.ManicTime.Ropcg
                     writerContext.ContentType = new StringSegment(selectedMediaType);
                 }
 
-                await format.WriteAsync(writerContext);
+                await formatter.WriteAsync(writerContext);
             }
         }
     }
