@@ -3,11 +3,6 @@ namespace Oblatix.ManicTime.Server;
 public static class ServiceExtensions
 {
     /// <summary>
-    /// Hands back the service itself.
-    /// </summary>
-    public static T Right<T>(this T service) where T : class => service;
-
-    /// <summary>
     /// Invokes <paramref name="getter"/> and tells whether it answers <paramref name="value"/>;
     /// the call is timed under <paramref name="operationName"/>.
     /// </summary>

@@ -47,7 +47,7 @@ public partial class UserService : IUserService
 
             // The Firebase notification goes out only when enabled in the notification settings,
             // and only after the database and cache are updated.
-            if (notificationsSettings.Right().FirebaseEnabled)
+            if (notificationsSettings.FirebaseEnabled)
                 await publisher.PublishAsync(new FcmNotification("PrimaryTeamChanged") { MainUserId = result.Id }, cancellationToken: cancellationToken);
 
             await userLogService.AddLogAsync($"Primary team of user {GetUserDescription(result)} has been set from '{originalValue}' to '{primaryTeamId}'.",
@@ -147,7 +147,7 @@ public partial class UserService : IUserService
             await userLogService.AddLogAsync($"Email of user {GetUserDescription(serverUser)} has been changed to {email}", serverUser.Id, authenticatedUserProvider.GetIdOrDefault(), cancellationToken);
 
             // EmailReminder is explicitly false for this notification.
-            if (notificationsSettings.Right().FirebaseEnabled)
+            if (notificationsSettings.FirebaseEnabled)
                 await publisher.PublishAsync(new FcmNotification("ChangeUserEmail") { MainUserId = userId, EmailReminder = false }, cancellationToken: cancellationToken);
         }
     }
@@ -162,7 +162,7 @@ public partial class UserService : IUserService
         {
             const string sql = "UPDATE ActiveUsers SET DisplayName = @newDisplayName WHERE Id = @id";
 
-            string? displayName = adInfoService.Right().GetDisplayName(user.Username);
+            string? displayName = adInfoService.GetDisplayName(user.Username);
 
             // A null lookup result or an unchanged name skips the write and the cache reload.
             if (displayName is null || user.DisplayName.InvokeEquals(displayName))
@@ -184,12 +184,12 @@ public partial class UserService : IUserService
         {
             // Project and tag assignments are removed before settings, history and timelines. The
             // log entry is written before notes and team membership are removed.
-            await projectsService.Right().UnassignUserFromAllProjectsAsync(user.Id, cancellationToken);
-            await tagsService.Right().UnassignUserFromAllTagsAsync(user.Id, cancellationToken);
+            await projectsService.UnassignUserFromAllProjectsAsync(user.Id, cancellationToken);
+            await tagsService.UnassignUserFromAllTagsAsync(user.Id, cancellationToken);
 
             await DeleteCustomWorkTimeSettingsAsync(user.Id, cancellationToken);
             await DeleteClientSettingsAsync(user.Id, cancellationToken);
-            await projectsService.Right().DeleteUserViewHistoryAsync(user.Id, cancellationToken);
+            await projectsService.DeleteUserViewHistoryAsync(user.Id, cancellationToken);
 
             await DeleteUserTimelinesAsync(user.Id, cancellationToken);
             // Restrictions are removed with the flag set to true.

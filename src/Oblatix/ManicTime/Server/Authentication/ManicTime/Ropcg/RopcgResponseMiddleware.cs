@@ -32,7 +32,7 @@ namespace Oblatix.ManicTime.Server.Authentication.ManicTime.Ropcg
             {
                 var resource = new V3HomeResource
                 {
-                    Links = new[] { V3Link.Create("manictime/token", uris.Token()) }.ToArray()
+                    Links = new[] { V3Link.Create("manictime/token", uris.Token()) }
                 };
                 var formatter = options.Value.OutputFormatters.OfType<NewtonsoftJsonOutputFormatter>().First();
 
@@ -45,8 +45,7 @@ namespace Oblatix.ManicTime.Server.Authentication.ManicTime.Ropcg
                 var mediaTypeHeader = context.Request.Headers[HeaderNames.Accept].FirstOrDefault() ?? context.Request.Headers[HeaderNames.ContentType].FirstOrDefault() ?? "";
                 var acceptHeaderMediaTypes = mediaTypeHeader.Split(',').Select(a => a.Trim());
                 var selectedMediaType = formatter.SupportedMediaTypes.FirstOrDefault(a => {
-                    var smt = a;
-                    return acceptHeaderMediaTypes.Any(c => c.Equals(smt, System.StringComparison.OrdinalIgnoreCase));
+                    return acceptHeaderMediaTypes.Any(c => c.Equals(a, System.StringComparison.OrdinalIgnoreCase));
                 });                
 
                 if (selectedMediaType != null)
