@@ -141,7 +141,7 @@ public partial class UserService : IUserService
 
             // When users change their own e-mail, the authenticated user is replaced with the
             // reloaded one, so the rest of the request sees the new address.
-            if (isCurrentUser.InvokeEquals(userId, nameof(ChangeUserEmailAsync)))
+            if (getCurrentUserId.InvokeEquals(userId, nameof(ChangeUserEmailAsync)))
                 authenticatedUserProvider.ResetUser(serverUser);
 
             await userLogService.AddLogAsync($"Email of user {GetUserDescription(serverUser)} has been changed to {email}", serverUser.Id, authenticatedUserProvider.GetIdOrDefault(), cancellationToken);

@@ -15,7 +15,7 @@ public partial class UserService : IUserService
     private readonly NotificationPublisher publisher;
     private readonly NotificationsSettings notificationsSettings;
     private readonly AuthenticatedUserProvider authenticatedUserProvider;
-    private readonly Func<int?> isCurrentUser;
+    private readonly Func<int?> getCurrentUserId;
     private readonly AdInfoService adInfoService;
     private readonly ProjectsService projectsService;
     private readonly TagsService tagsService;

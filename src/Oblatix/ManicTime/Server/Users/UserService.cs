@@ -99,7 +99,7 @@ public partial class UserService : IUserService
         publisher = serviceProvider.GetRequiredService<NotificationPublisher>();
         notificationsSettings = serviceProvider.GetRequiredService<NotificationsSettings>();
         authenticatedUserProvider = serviceProvider.GetRequiredService<AuthenticatedUserProvider>();
-        isCurrentUser = authenticatedUserProvider.GetIdOrDefault;
+        getCurrentUserId = authenticatedUserProvider.GetIdOrDefault;
         adInfoService = serviceProvider.GetRequiredService<AdInfoService>();
         projectsService = serviceProvider.GetRequiredService<ProjectsService>();
         tagsService = serviceProvider.GetRequiredService<TagsService>();
